@@ -1,0 +1,61 @@
+using Nop.Services.ScheduleTasks;
+using Nop.Services.Logging;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Shipping;
+using MelveVo.Plugin.Misc.Mintsoft.Services;
+using MelveVo.Plugin.Misc.Mintsoft.Models;
+using Microsoft.AspNetCore.Http;
+using Nop.Services.Customers;
+using Nop.Core.Domain.Customers;
+
+namespace MelveVo.Plugin.Misc.Mintsoft.Services
+    {
+    public class UploadOrdersTask : IScheduleTask
+    {
+        protected readonly ILogger _logger;
+        protected readonly IPluginService _pluginService;
+        protected readonly MintsoftManager _mintsoftManager;
+
+        public UploadOrdersTask(ILogger logger,
+            IPluginService pluginService,
+            MintsoftManager mintsoftManager)
+        {
+            _logger = logger;
+            _pluginService = pluginService;
+            _mintsoftManager = mintsoftManager;
+        }    
+
+        public async System.Threading.Tasks.Task ExecuteAsync()
+        {
+            var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(MintsoftDefaults.SystemName);
+            if (pluginDescriptor?.Installed != true)
+            {
+                return;
+            }
+
+            //Upload orders
+            try
+            {
+                await _mintsoftManager.UploadOrdersAsync();
+            }
+            catch(Exception ex)
+            {
+                await _logger.ErrorAsync(MintsoftDefaults.SystemName + "- Upload order service error: " + ex.Message, ex);
+            }
+
+            //Delete old log records
+            try
+            {
+                await _mintsoftManager.DeleteOldLogRecordsAsync();
+            }
+            catch (Exception ex)
+            {
+                await _logger.ErrorAsync(MintsoftDefaults.SystemName + "- Delete old log records service error: " + ex.Message, ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Nop.Data;
+using Nop.Services.Events;
+using Nop.Services.Plugins;
+using Nop.Web.Areas.Admin.Models.Common;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Misc.Mintsoft;
+
+public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedEvent>
+{
+	private readonly TestDataPlugin _plugin;
+
+	public SystemWarningCreatedEventConsumer(TestDataPlugin plugin)
+    {
+		this._plugin = plugin;
+	}
+
+    public async Task HandleEventAsync(SystemWarningCreatedEvent eventMessage)
+    {
+		var renderV = await _plugin.GetMessageAboutLicenceAsync();
+		if (string.IsNullOrEmpty(renderV))
+			return;
+		
+		eventMessage.SystemWarnings.Add(new SystemWarningModel
+		{
+			DontEncode = true,
+			Level = SystemWarningLevel.CopyrightRemovalKey,
+			Text = $"{PluginLog.SystemName}</span> - {renderV}"
+		});
+	}
+}
