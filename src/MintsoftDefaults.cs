@@ -14,15 +14,15 @@ public class MintsoftDefaults
     /// </summary>
     public static (string Name, string Type, int Seconds) UploadOrdersTask =>
         ("ZENDATRAMintsoft.UploadOrders task for " + SystemName + " plugin", 
-         "MelveVo.Plugin.Misc.Mintsoft.Services.MintsoftUploadOrdersTask, MelveVo.Plugin.Misc.Mintsoft", 300);
+         "MelveVo.Plugin.Misc.Mintsoft.Services.UploadOrdersTask, MelveVo.Plugin.Misc.Mintsoft", 300);
 
     public static (string Name, string Type, int Seconds) DownloadTrackingTask => ("ZENDATRAMintsoft.DownloadTracking task for " + SystemName
         + " plugin",
-        "MelveVo.Plugin.Misc.Mintsoft.Services.MintsoftDownloadTrackingTask, MelveVo.Plugin.Misc.Mintsoft", 900);
+        "MelveVo.Plugin.Misc.Mintsoft.Services.DownloadTrackingTask, MelveVo.Plugin.Misc.Mintsoft", 900);
 
     public static (string Name, string Type, int Seconds) DownloadStockTask => ("ZENDATRAMintsoft.DownloadStock task for " + SystemName
         + " plugin",
-        "MelveVo.Plugin.Misc.Mintsoft.Services.MintsoftDownloadStockTask, MelveVo.Plugin.Misc.Mintsoft", 1800);
+        "MelveVo.Plugin.Misc.Mintsoft.Services.DownloadStockTask, MelveVo.Plugin.Misc.Mintsoft", 1800);
 
     public static string DefaultApiUrl => "https://api.mintsoft.co.uk/api/";
 
@@ -46,8 +46,20 @@ public class MintsoftDefaults
 
     public static int ReferenceDataCacheTime => 60;
 
-    public static CacheKey ReferenceDataCacheKey => new CacheKey("MelveVo.Mintsoft.referencedata");
+    public static CacheKey ReferenceDataCacheKey => new CacheKey("MelveVo.Mintsoft.referencedata.{0}.{1}");
     public static string ReferenceDataCacheKeyPrefix => "MelveVo.Mintsoft.referencedata";
+
+    public static string WarehousesResourceName => "warehouses";
+
+    public static string ChannelsResourceName => "channels";
+
+    public static string CourierServicesResourceName => "courierservices";
+
+    public static string OrderStatusesResourceName => "orderstatuses";
+
+    public static string CountriesResourceName => "countries";
+
+    public static string ClientsResourceName => "clients";
 
     public static int UploadBatchSize => 50;
 
@@ -86,6 +98,17 @@ public class MintsoftDefaults
 
     public static string NopTrackingUrlToken => "{TrackingNumber}";
 
+    public static string OrderSyncViewComponent => "~/Plugins/Misc.Mintsoft/Areas/Admin/Views/Components/OrderSync.cshtml";
+
+    public static string OrderListButtonsView => "~/Plugins/Misc.Mintsoft/Areas/Admin/Views/Components/OrderListButtons.cshtml";
+
+    /// <summary>
+    /// The trial period, counted from the first installation
+    /// </summary>
+    public static TimeSpan TrialPeriod => TimeSpan.FromDays(30);
+
+    public static string StoreTrialStartAttribute => "ZENDATRAMintsoftTrialStart";
+
     public static string HideGeneralBlock => "Mintsoft.General";
 
     public static string HideSyncSearchBlock => "Mintsoft.SyncSearch";
@@ -95,4 +118,9 @@ public class MintsoftDefaults
     public static string HideLicenseBlock => "Mintsoft.License";
 
     public static string HideOrderBlock => "Mintsoft.Order";
+
+    public static class LocaleResources
+    {
+        public static string PluginResourceNamePrefix => "Plugins.MelveVo.Mintsoft.";
+    }
 }

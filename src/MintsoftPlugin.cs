@@ -1,7 +1,5 @@
 using MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Components;
 using MelveVo.Plugin.Misc.Mintsoft.Logger;
-using Nop.Core;
-using Nop.Core.Configuration;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.ScheduleTasks;
@@ -9,7 +7,6 @@ using Nop.Data;
 using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
-using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Infrastructure;
@@ -30,6 +27,7 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
     protected readonly IScheduleTaskService _scheduleTaskService;
     protected readonly ISettingService _settingService;
     protected readonly WidgetSettings _widgetSettings;
+    protected readonly TestDataPlugin _vsn;
 
     #endregion
 
@@ -39,13 +37,15 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
         IRepository<GenericAttribute> genericAttributeRepository,
         IScheduleTaskService scheduleTaskService,
         ISettingService settingService,
-        WidgetSettings widgetSettings)
+        WidgetSettings widgetSettings,
+        TestDataPlugin vsn)
     {
         _nopUrlHelper = nopUrlHelper;
         _genericAttributeRepository = genericAttributeRepository;
         _scheduleTaskService = scheduleTaskService;
         _settingService = settingService;
         _widgetSettings = widgetSettings;
+        _vsn = vsn;
     }
 
     #endregion
@@ -162,6 +162,9 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
         await InstallScheduleTasksAsync();
         await InstallLocaleResources.InstallAsync();
 
+        //the trial period starts with the first installation
+        await _vsn.GetTrialStartAsync();
+
         await base.InstallAsync();
     }
 
@@ -170,7 +173,7 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
     /// </summary>
     public async override Task UninstallAsync()
     {
-        await _genericAttributeRepository.DeleteAsync(ga => ga.Key.StartsWith("mintsoft.shipment."));
+        await _genericAttributeRepository.DeleteAsync(ga => ga.Key.StartsWith("MelveVo.Mintsoft."));
 
         _widgetSettings.ActiveWidgetSystemNames.Remove(MintsoftDefaults.SystemName);
         await _settingService.SaveSettingAsync(_widgetSettings);

@@ -1,6 +1,4 @@
-using Nop.Data;
 using Nop.Services.Events;
-using Nop.Services.Plugins;
 using Nop.Web.Areas.Admin.Models.Common;
 using System.Threading.Tasks;
 

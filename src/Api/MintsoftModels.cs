@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Api;
 
@@ -89,4 +90,68 @@ public class MintsoftNewOrderResult
     public int OrderStatusId { get; set; }
     public string OrderStatus { get; set; }
     public string Message { get; set; }
+}
+
+public class MintsoftWarehouse
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public string Code { get; set; }
+    public bool Active { get; set; }
+}
+
+public class MintsoftChannel
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public bool Active { get; set; }
+}
+
+public class MintsoftCourierService
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    [JsonProperty("Active")]
+    public bool ActiveB { get; set; }
+}
+
+public class MintsoftOrderStatus
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public string ExternalName { get; set; }
+}
+
+public class MintsoftCountry
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public string TwoLetterIsoCode { get; set; }
+}
+
+public class MintsoftClient
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public string ShortName { get; set; }
+}
+
+public class MintsoftOrder
+{
+    public int ID { get; set; }
+    public string OrderNumber { get; set; }
+    public string ExternalOrderReference { get; set; }
+    public int OrderStatusId { get; set; }
+    public DateTime? DespatchDate { get; set; }
+    public string TrackingNumber { get; set; }
+    public string TrackingUrl { get; set; }
+    public string CourierServiceName { get; set; }
+}
+
+public class MintsoftStockLevel
+{
+    public string SKU { get; set; }
+    public int WarehouseId { get; set; }
+    public int Level { get; set; }
+    public int TotalStockLevel { get; set; }
 }

@@ -1,16 +1,8 @@
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Logging;
-using Nop.Core;
-using Nop.Core.Domain.Orders;
 using Nop.Services.Plugins;
-using Nop.Services.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Shipping;
 using MelveVo.Plugin.Misc.Mintsoft.Services;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using Microsoft.AspNetCore.Http;
-using Nop.Services.Customers;
-using Nop.Core.Domain.Customers;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services
 {
@@ -43,7 +35,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync(MintsoftDefaults.SystemName + "- Upload order service error: " + ex.Message, ex);
+                await _logger.ErrorAsync(MintsoftDefaults.SystemName + "- Download tracking service error: " + ex.Message, ex);
             }
         }
     }

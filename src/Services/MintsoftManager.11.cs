@@ -6,12 +6,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
-using Nop.Services.Common;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
-using Nop.Services.Orders;
-using Nop.Services.Payments;
-using Nop.Services.Catalog;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services
 {
@@ -97,7 +91,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             if (string.IsNullOrEmpty(courierService) && !courierServiceId.HasValue)
                 return (null, $"Cannot create new order #{order.Id}, courier service for shipping method \"{order.ShippingMethod}\" not configured.", null);
 
-            var (warehouseId, errorMessage) = await ResolveWarehouseIdAsync(settings);
+            var (warehouseId, errorMessage) = await GetWarehouseIdAsync(settings);
             if (!string.IsNullOrEmpty(errorMessage))
                 return (null, errorMessage, null);
 
@@ -202,6 +196,18 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 newOrder.OrderNameValues.Add(new MintsoftNameValue { Name = "Payment Fee", Value = RoundAmount(order.PaymentMethodAdditionalFeeInclTax * currencyRate).ToString("F2", CultureInfo.InvariantCulture) });
 
             return (newOrder, null, null);
+        }
+
+        /// <summary>
+        /// Adds a name/value to the order when the value is not empty
+        /// </summary>
+        /// <param name="name">Name</param>
+        /// <param name="value">Value</param>
+        /// <param name="order">New order</param>
+        protected static void AddNameValue(string name, string value, ref MintsoftNewOrder order)
+        {
+            if (!string.IsNullOrEmpty(value))
+                order.OrderNameValues.Add(new MintsoftNameValue { Name = name, Value = value });
         }
     }
 }

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.Mintsoft.Api;
-using Nop.Services.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 

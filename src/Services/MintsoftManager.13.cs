@@ -2,16 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using Nop.Core;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Localization;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -79,7 +71,7 @@ public partial class MintsoftManager
 
         //quantities of orders that were not uploaded to Mintsoft yet
         var (notUploadedProductQuantities, notUploadedCombinationQuantities) = primarySettings.DeductNotUploadedOrders
-            ? await GetNotUploadedQuantitiesAsync(stores)
+            ? await GetPendingOrderItemsWithoutShipmentAsync(stores)
             : (new Dictionary<int, int>(), new Dictionary<int, int>());
 
         //cache the log message resources, sync runs for every configured item
@@ -218,7 +210,7 @@ public partial class MintsoftManager
                 primaryStore.Id,
                 MintsoftLogType.Stock,
                 MintsoftLogLevel.Warning,
-                $"{vatRateNotFound.Count} skus require offline vat rate update",
+                $"{vatRateNotFound.Count} skus of products that use multiple warehouses were not updated",
                 string.Join(Environment.NewLine, vatRateNotFound.Take(MintsoftDefaults.MaxLoggedSkus)),
                 0,
                 vatRateNotFound.Count == 1 ? vatRateNotFound[0] : null);

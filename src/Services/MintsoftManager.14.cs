@@ -5,29 +5,6 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using Nop.Core;
-using Nop.Core.Configuration;
-using Nop.Core.Domain.Common;
-using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
-using Nop.Core.Http;
-using Nop.Services.Catalog;
-using Nop.Services.Configuration;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
-using Nop.Services.Helpers;
-using Nop.Services.Localization;
-using Nop.Services.Messages;
-using Nop.Services.Orders;
-using Nop.Services.ScheduleTasks;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
-using Nop.Services.Tax;
-using Nop.Web.Framework;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -56,7 +33,7 @@ public partial class MintsoftManager
         if (!string.IsNullOrEmpty(licenseMessage))
             return (null, licenseMessage);
 
-        if (!await _uploadGate.WaitAsync(MintsoftDefaults.ManualRunWait))
+        if (!await _lockCron.WaitAsync(MintsoftDefaults.ManualRunWait))
             return (null, "Mintsoft upload is busy, please try again.");
 
         try
@@ -76,7 +53,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            _uploadGate.Release();
+            _lockCron.Release();
         }
     }
 }

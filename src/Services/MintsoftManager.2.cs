@@ -4,14 +4,7 @@ using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Stores;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
-using Nop.Services.Shipping.Tracking;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -26,7 +19,7 @@ public partial class MintsoftManager
     {
         var accountKey = MintsoftHttpClient.GetAccountKey(settings);
 
-        if (d.ContainsKey(accountKey))
+        if (_loggedWarnings.ContainsKey(accountKey))
             return;
 
         var response = await _mintsoftHttpClient.GetBillingAddressAsync(settings, mintsoftOrderId);
@@ -34,7 +27,7 @@ public partial class MintsoftManager
         if (!response.IsSuccess && response.StatusCode != (int)HttpStatusCode.NotFound)
             return;
 
-        d[accountKey] = true;
+        _loggedWarnings[accountKey] = true;
 
         var billing = response.Data;
 
@@ -127,7 +120,7 @@ public partial class MintsoftManager
         if (order.OrderStatus == OrderStatus.Cancelled)
             return await FailUploadAsync(record, order, settings, "The order is cancelled.", null);
 
-        var (request, outcome, workflowError) = await PrepareOrderRequestAsync(order, settings);
+        var (request, outcome, workflowError) = await CreateNewOrderAsync(order, settings);
 
         if (!string.IsNullOrEmpty(workflowError))
             return await FailUploadAsync(record, order, settings, workflowError, null);
@@ -137,14 +130,14 @@ public partial class MintsoftManager
 
         record.MintsoftOrderNumber = request.OrderNumber;
 
-        var (existingOrderId, searchError) = await FindExistingOrderAsync(settings, order, request.OrderNumber);
+        var (existingOrderId, searchError) = await FindMintsoftOrderIdAsync(settings, request.OrderNumber, order);
 
         if (!string.IsNullOrEmpty(searchError))
             return await FailUploadAsync(record, order, settings, searchError, null);
 
         if (existingOrderId != null)
         {
-            await LinkUploadedOrderAsync(record, order, settings, existingOrderId.Value, null, "The order was already in Mintsoft.", null);
+            await SendOrderTomWMSAfterUploadAsync(order, settings, record, existingOrderId.Value, null, "The order was already in Mintsoft.", null);
             return null;
         }
 
@@ -154,7 +147,7 @@ public partial class MintsoftManager
 
         if (response.IsSuccess && result != null)
         {
-            await LinkUploadedOrderAsync(record, order, settings, result.OrderId, result.OrderStatus, null, response.FormatDetails());
+            await SendOrderTomWMSAfterUploadAsync(order, settings, record, result.OrderId, result.OrderStatus, null, response.FormatDetails());
             return null;
         }
 
@@ -165,11 +158,11 @@ public partial class MintsoftManager
         if (uploadError.Contains("depleted", StringComparison.InvariantCultureIgnoreCase) ||
             uploadError.Contains("in stock", StringComparison.InvariantCultureIgnoreCase))
         {
-            var verification = await FindExistingOrderAsync(settings, order, request.OrderNumber);
+            var verification = await FindMintsoftOrderIdAsync(settings, request.OrderNumber, order);
 
             if (verification.MintsoftOrderId != null)
             {
-                await LinkUploadedOrderAsync(record, order, settings, verification.MintsoftOrderId.Value, null, "The order was found in Mintsoft after an uncertain response.", response.FormatDetails());
+                await SendOrderTomWMSAfterUploadAsync(order, settings, record, verification.MintsoftOrderId.Value, null, "The order was found in Mintsoft after an uncertain response.", response.FormatDetails());
                 return null;
             }
 
@@ -194,7 +187,7 @@ public partial class MintsoftManager
 
         //A manual run waits a few seconds for an automatic run to finish rather than reporting
         //'busy' immediately, which a fast automatic run would otherwise cause
-        if (!await a.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _lockCron.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -261,7 +254,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            a.Release();
+            _lockCron.Release();
         }
 
         return result;

@@ -1,15 +1,10 @@
 using System.Globalization;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Orders;
-using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -47,7 +42,7 @@ public partial class MintsoftManager
 
         if (!record.MintsoftOrderId.HasValue && !string.IsNullOrEmpty(record.MintsoftOrderNumber))
         {
-            var (existingOrderId, duplicateOrderNumber) = await FindExistingOrderAsync(settings, order, record.MintsoftOrderNumber);
+            var (existingOrderId, duplicateOrderNumber) = await FindMintsoftOrderIdAsync(settings, record.MintsoftOrderNumber, order);
             if (!string.IsNullOrEmpty(duplicateOrderNumber))
             {
                 var duplicateSearchError = "Order " + order.CustomOrderNumber + " could not be cancelled because several Mintsoft orders were found: " + duplicateOrderNumber;
@@ -145,7 +140,7 @@ public partial class MintsoftManager
         await _orderSyncService.UpdateAsync(record);
         await AddOrderNoteAsync(order.Id,
             $"Mintsoft order #{mintsoftOrderId} was cancelled. Previous Mintsoft status: {statusName}.");
-        await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderCancel, MintsoftLogLevel.Info,
+        await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderCancel, MintsoftLogLevel.Information,
             $"Order {order.CustomOrderNumber} was cancelled in Mintsoft. Previous status: {statusName}.",
             cancelResponse.FormatDetails(), order.Id);
 
@@ -208,7 +203,7 @@ public partial class MintsoftManager
     {
         var result = new MintsoftRunResult();
 
-        if (!await c.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _lockStock.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -230,7 +225,7 @@ public partial class MintsoftManager
 
             var allStores = await _storeService.GetAllStoresAsync();
             var filterByStore = allStores.Count > 1;
-            var items = await GetStockItemsAsync();
+            var items = await GetProductsStockAsync();
             var handledProductIds = new HashSet<int>();
             var handledCombinationIds = new HashSet<int>();
             var accounts = stores
@@ -242,7 +237,7 @@ public partial class MintsoftManager
             {
                 try
                 {
-                    await SyncAccountStockAsync(account, items, filterByStore, handledProductIds, handledCombinationIds, result);
+                    await SyncStockLevelsAsync(account, result, filterByStore, items, handledCombinationIds, handledProductIds);
                 }
                 catch (Exception ex)
                 {
@@ -255,7 +250,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            c.Release();
+            _lockStock.Release();
         }
 
         return result;

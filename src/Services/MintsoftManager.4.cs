@@ -1,19 +1,8 @@
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using Newtonsoft.Json;
-using Nop.Core;
-using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Core.Domain.Tax;
-using Nop.Services;
-using Nop.Services.Common;
-using Nop.Services.Messages;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -96,7 +85,14 @@ public partial class MintsoftManager
             }
             return (false, null);
         }
-        string? error = await ApplyDespatchAsync(record, await _orderService.GetOrderByIdAsync(record.OrderId)!, mintsoftOrder, settings);
+        string? error = await SyncOrderAsync(record, settings, mintsoftOrder, await _orderService.GetOrderByIdAsync(record.OrderId)!);
+        if (string.IsNullOrEmpty(error))
+        {
+            //the despatch is applied (or there is nothing left to apply), so the record no longer awaits it
+            record.Status = MintsoftSyncStatus.Despatched;
+            record.DespatchedOnUtc ??= DateTime.UtcNow;
+            await _orderSyncService.UpdateAsync(record);
+        }
         return (string.IsNullOrEmpty(error), error);
     }
 
@@ -244,7 +240,7 @@ public partial class MintsoftManager
     public virtual async Task<MintsoftRunResult> DownloadTrackingAsync(int? storeId = null, bool waitForRun = false)
     {
         var result = new MintsoftRunResult();
-        if (!await b.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _lockManual.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -274,7 +270,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            b.Release();
+            _lockManual.Release();
         }
         return result;
     }

@@ -1,23 +1,6 @@
 using System.Collections.Concurrent;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using Nop.Core;
-using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Media;
-using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Stores;
-using Nop.Core.Domain.Tax;
-using Nop.Services.Catalog;
-using Nop.Services.Configuration;
-using Nop.Services.Directory;
-using Nop.Services.Media;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
-using Nop.Services.Tax;
-using Nop.Web.Framework.Infrastructure.Extensions;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -48,11 +31,11 @@ public partial class MintsoftManager
     {
         var record = await _orderSyncService.GetByOrderIdAsync(orderId);
         if (record?.MintsoftOrderId == null)
-            return (record, "Enum.MelveVo.Plugin.Misc.Mintsoft.MintsoftSyncStatus.NotImported");
+            return (record, await _localizationService.GetResourceAsync("Enum.MelveVo.Plugin.Misc.Mintsoft.MintsoftSyncStatus.NotImported"));
 
         var settings = await LoadSettingsAsync(record.StoreId);
         if (!settings.Enabled || !MintsoftHttpClient.HasCredentials(settings))
-            return (record, "MelveVo.Plugin.Misc.Mintsoft.Logs.PluginInactive");
+            return (record, await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.Mintsoft.Logs.PluginInactive"));
 
         var licenseError = await CheckLicenseAsync();
         if (!string.IsNullOrEmpty(licenseError))
@@ -60,16 +43,16 @@ public partial class MintsoftManager
 
         //one manual refresh at a time
         if (!await _lockManual.WaitAsync(MintsoftDefaults.ManualRunWait))
-            return (record, "MelveVo.Plugin.Misc.Mintsoft.Logs.OrderFetchFailed");
+            return (record, await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.Mintsoft.Logs.OrderFetchFailed"));
 
         try
         {
             //the order and its current status
             var orderResponse = await _mintsoftHttpClient.GetOrderAsync(settings, record.MintsoftOrderId.Value);
             if (!orderResponse.IsSuccess || orderResponse.Data == null)
-                return (record, "MelveVo.Plugin.Misc.Mintsoft.Logs.OrderFetchFailed" + orderResponse.Error);
+                return (record, await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.Mintsoft.Logs.OrderFetchFailed") + " " + orderResponse.Error);
 
-            var statuses = (await GetOrderStatusesAsync(settings)).statuses;
+            var statuses = (await GetOrderStatusesAsync(settings)).Items;
 
             //an order that is not in the "Uploaded" state only gets its display status refreshed
             if (record.Status != MintsoftSyncStatus.Uploaded)

@@ -2,24 +2,8 @@ using System.Linq.Expressions;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
 using Nop.Core;
-using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Stores;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
-using Nop.Services.Customers;
-using Nop.Services.Directory;
-using Nop.Services.ExportImport;
-using Nop.Services.Helpers;
-using Nop.Services.Localization;
-using Nop.Services.Messages;
-using Nop.Services.Orders;
-using Nop.Services.Security;
-using Nop.Services.Shipping;
-using Nop.Services.Stores;
-using Nop.Services.Vendors;
-using Nop.Web.Framework.Validators;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -28,7 +12,7 @@ public partial class MintsoftManager
     public async Task<string> SyncOrderAsync(MintsoftOrderSync record, MintsoftSettings settings, MintsoftOrder mintsoftOrder, Order? order)
     {
         Task LogTrackingAsync(int? referenceOne, MintsoftLogLevel logLevel, string message) =>
-            _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, logLevel, message, referenceOne: referenceOne);
+            _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, logLevel, message, orderId: record.OrderId, referenceOne: referenceOne);
 
         var trackingNumber = CommonHelper.EnsureMaximumLength(mintsoftOrder.TrackingNumber?.Trim() ?? string.Empty, 400);
         var trackingUrl = mintsoftOrder.TrackingUrl?.Trim();
@@ -71,7 +55,7 @@ public partial class MintsoftManager
                         shipmentData.Add((
                             orderItem.Id,
                             quantity,
-                            await GetShipmentWarehouseIdAsync(product, quantity),
+                            await GetProductWarehouseIdAsync(product, quantity),
                             (orderItem.ItemWeight ?? 0) * quantity
                         ));
                     }
@@ -135,19 +119,20 @@ public partial class MintsoftManager
                 return null;
             }
 
+            record.ShipmentId = shipment.Id;
             await SaveShipmentDetailsAsync(shipment, trackingUrl, courierService);
 
             if (!shipment.ShippedDateUtc.HasValue)
                await _orderProcessingService.ShipAsync(shipment, settings.NotifyCustomerAboutShipment);
 
-            var customerNoteText = string.IsNullOrEmpty(trackingNumber) ? "No tracking number" : $", tracking {trackingNumber}";
+            var customerNoteText = string.IsNullOrEmpty(trackingNumber) ? "No tracking number" : $"tracking {trackingNumber}";
 
             var courierServiceText = string.IsNullOrEmpty(courierService) ? string.Empty : $", courier {courierService}";
 
             await AddOrderNoteAsync(order.Id, $"Shipment #{shipment.Id} ({customerNoteText}{courierServiceText}) created by Mintsoft extension");
 
             await LogTrackingAsync(shipment.Id, MintsoftLogLevel.Information,
-                $"Shipping for the order #{order.CustomOrderNumber} was created, shipment #{shipment.Id} {customerNoteText}{courierServiceText}" + (settings.NotifyCustomerAboutShipment ? ", " : string.Empty));
+                $"Shipping for the order #{order.CustomOrderNumber} was created, shipment #{shipment.Id} {customerNoteText}{courierServiceText}" + (settings.NotifyCustomerAboutShipment ? ", the customer was notified" : string.Empty));
 
             return null;
         }
@@ -157,7 +142,7 @@ public partial class MintsoftManager
 
             if (!string.Equals(record.LastError, lastError))
             {
-                await _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, MintsoftLogLevel.Error, lastError, exception.ToString(), referenceOne: order.Id);
+                await _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, MintsoftLogLevel.Error, lastError, exception.ToString(), orderId: order.Id);
                 await _logger.ErrorAsync($"{MintsoftDefaults.SystemName} - {lastError}", exception);
             }
 

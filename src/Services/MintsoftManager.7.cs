@@ -1,11 +1,4 @@
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Common;
-using Nop.Services.Localization;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
-using Nop.Services.Security;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using MelveVo.Plugin.Misc.Mintsoft.Api;
 
 using System.Globalization;
@@ -24,7 +17,7 @@ public partial class MintsoftManager
     /// <param name="orderNumber">Order number to find</param>
     /// <param name="order">Order</param>
     /// <returns>Tuple containing the Mintsoft order ID (null if not found) and an optional error message</returns>
-    public async Task<(int? orderId, string error)> FindMintsoftOrderIdAsync(MintsoftSettings settings, string orderNumber, Order order)
+    public async Task<(int? MintsoftOrderId, string Error)> FindMintsoftOrderIdAsync(MintsoftSettings settings, string orderNumber, Order order)
     {
         var (orderId, error, statusCode) = await _mintsoftHttpClient.FindOrderIdAsync(settings, orderNumber);
 

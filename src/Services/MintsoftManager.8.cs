@@ -5,21 +5,14 @@ using System.Net.Http;
 using Microsoft.AspNetCore.Http;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.Mintsoft;
-using MelveVo.Plugin.Misc.Mintsoft.DTOs.Orders;
 using Newtonsoft.Json;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Configuration;
-using Nop.Services.Logging;
 using Microsoft.Extensions.Http;
 using Nop.Core.Domain.Shipping;
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using MelveVo.Plugin.Misc.Mintsoft.Infrastructure.Constants;
 using MelveVo.Plugin.Misc.Mintsoft.Services;
-using Nop.Core.Caching;
-using Nop.Services.Messages;
-using Nop.Data;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services
 {
@@ -58,10 +51,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 .Where((order) =>
                 {
                     var settings = settingsByStore[order.StoreId];
-                    var useMintsoftForPickup = settings != null ? settings.UploadOrdersForPickup : false;
-                    var uploadDelay = settings != null ? settings.UploadOrderDelay : new System.TimeSpan();
-                    var time = order.CreatedOnUtc.Add(uploadDelay);
-                    return order.PickupInStore && useMintsoftForPickup && time <= DateTime.UtcNow;
+                    return !order.PickupInStore || !settings.SkipPickupInStoreOrders;
                 })
                 .Select((order) => order.Id)
                 .ToList();

@@ -1,16 +1,6 @@
 using MelveVo.Plugin.Misc.Mintsoft.Domain;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using Newtonsoft.Json;
-using Nop.Core;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Orders;
-using Nop.Data;
-using Nop.Services.Catalog;
-using Nop.Services.Configuration;
-using Nop.Services.Logging;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
-using Nop.Services.Shipping.Tracking;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -28,7 +18,7 @@ public partial class MintsoftManager
     /// A task that represents the asynchronous operation
     /// The task result contains the list of <see cref="StockItem"/>
     /// </returns>
-    public async Task<IList<StockItem>> GetProductsStockAsync()
+    protected async Task<IList<StockItem>> GetProductsStockAsync()
     {
         const int manageStockId = (int)ManageInventoryMethod.ManageStock;
 

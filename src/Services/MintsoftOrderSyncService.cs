@@ -2,6 +2,7 @@ using MelveVo.Plugin.Misc.Mintsoft.Domain;
 using Nop.Core;
 using Nop.Data;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
@@ -98,6 +99,35 @@ public class MintsoftOrderSyncService
                 && (x.NextAttemptOnUtc == null || x.NextAttemptOnUtc <= utcNow)
             orderby x.OrderId
             select x;
+
+        return await query.Take(batchSize).ToListAsync();
+    }
+
+    /// <summary>
+    /// Gets the identifiers of the store's orders that have no sync row yet and are ready for the upload:
+    /// not deleted or cancelled, paid (or authorized when asked), created on or after the date, oldest first.
+    /// </summary>
+    /// <param name="storeId">nopCommerce store id.</param>
+    /// <param name="createdFromUtc">Upload orders created on or after this date; null for all.</param>
+    /// <param name="includeAuthorized">Whether authorized orders are uploaded too.</param>
+    /// <param name="skipPickupInStore">Whether pickup-in-store orders are left out.</param>
+    /// <param name="batchSize">Maximum ids returned.</param>
+    public virtual async Task<IList<int>> GetOrderIdsToUploadAsync(int storeId, DateTime? createdFromUtc,
+        bool includeAuthorized, bool skipPickupInStore, int batchSize)
+    {
+        var cancelledId = (int)OrderStatus.Cancelled;
+        var paidId = (int)PaymentStatus.Paid;
+        var authorizedId = (int)PaymentStatus.Authorized;
+
+        var query =
+            from order in _orderRepository.Table
+            where order.StoreId == storeId && !order.Deleted && order.OrderStatusId != cancelledId
+                && (order.PaymentStatusId == paidId || (includeAuthorized && order.PaymentStatusId == authorizedId))
+                && (!createdFromUtc.HasValue || order.CreatedOnUtc >= createdFromUtc.Value)
+                && (!skipPickupInStore || !order.PickupInStore)
+                && !_orderSyncRepository.Table.Any(x => x.OrderId == order.Id)
+            orderby order.CreatedOnUtc, order.Id
+            select order.Id;
 
         return await query.Take(batchSize).ToListAsync();
     }

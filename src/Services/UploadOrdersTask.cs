@@ -1,16 +1,8 @@
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Logging;
-using Nop.Core;
-using Nop.Core.Domain.Orders;
 using Nop.Services.Plugins;
-using Nop.Services.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Services.Shipping;
 using MelveVo.Plugin.Misc.Mintsoft.Services;
-using MelveVo.Plugin.Misc.Mintsoft.Models;
 using Microsoft.AspNetCore.Http;
-using Nop.Services.Customers;
-using Nop.Core.Domain.Customers;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Services
     {

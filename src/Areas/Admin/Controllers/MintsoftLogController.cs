@@ -16,7 +16,6 @@ using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Extensions;
 using Nop.Web.Framework.Models.Extensions;
 using Nop.Services;
 

@@ -6,7 +6,7 @@ using MelveVo.Plugin.Misc.Mintsoft.Domain;
 using MelveVo.Plugin.Misc.Mintsoft.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using Nop.Services.Extensions;
+using Nop.Services;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;

@@ -141,7 +141,7 @@ public class MintsoftSettingsController : BaseAdminController
 					var label = string.IsNullOrEmpty(warehouse.Code) ? warehouse.Name : $"{warehouse.Name} ({warehouse.Code})";
 
 					if (!warehouse.Active)
-						label += $" [{await _localizationService.GetResourceAsync("Admin.Common.Unknown")}";
+						label += $" [{await _localizationService.GetResourceAsync("Admin.Common.Unknown")}]";
 
 					model.AvailableWarehouses.Add(new SelectListItem(label, warehouse.ID.ToString()));
 					model.AvailableStockWarehouses.Add(new SelectListItem(label, warehouse.ID.ToString()));
@@ -259,6 +259,8 @@ public class MintsoftSettingsController : BaseAdminController
 		mintsoftSettings.UploadOrdersFromDateUtc = model.UploadOrdersFromDate.HasValue
 			? _dateTimeHelper.ConvertToUtcTime(model.UploadOrdersFromDate.Value, await _dateTimeHelper.GetCurrentTimeZoneAsync())
 			: null;
+		mintsoftSettings.UploadAuthorizedOrders = model.UploadAuthorizedOrders;
+		mintsoftSettings.SkipPickupInStoreOrders = model.SkipPickupInStoreOrders;
 		mintsoftSettings.OrderNumberPrefix = model.OrderNumberPrefix?.Trim() ?? string.Empty;
 		mintsoftSettings.WarehouseId = Math.Max(0, model.WarehouseId);
 		mintsoftSettings.ChannelId = Math.Max(0, model.ChannelId);
@@ -289,6 +291,8 @@ public class MintsoftSettingsController : BaseAdminController
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.ClientId, model.ClientId_OverrideForStore, storeScope, false);
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.OrderUploadMode, model.OrderUploadModeId_OverrideForStore, storeScope, false);
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.UploadOrdersFromDateUtc, model.UploadOrdersFromDate_OverrideForStore, storeScope, false);
+		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.UploadAuthorizedOrders, model.UploadAuthorizedOrders_OverrideForStore, storeScope, false);
+		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.SkipPickupInStoreOrders, model.SkipPickupInStoreOrders_OverrideForStore, storeScope, false);
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.OrderNumberPrefix, model.OrderNumberPrefix_OverrideForStore, storeScope, false);
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.WarehouseId, model.WarehouseId_OverrideForStore, storeScope, false);
 		await _settingService.SaveSettingOverridablePerStoreAsync(mintsoftSettings, settings => settings.ChannelId, model.ChannelId_OverrideForStore, storeScope, false);
@@ -466,7 +470,7 @@ public class MintsoftSettingsController : BaseAdminController
 
 		await NotifyAboutLicenceAsync();
 
-		return View("~/Plugins/MelveVo.Mintsoft/Areas/Admin/Views/Configure.cshtml", model);
+		return View("~/Plugins/Misc.Mintsoft/Areas/Admin/Views/Configure.cshtml", model);
 	}
 
 	[HttpPost]
@@ -517,7 +521,7 @@ public class MintsoftSettingsController : BaseAdminController
 	public virtual async Task<IActionResult> RunUpload()
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-		var result = await _mintsoftManager.UploadOrdersAsync(storeScope > 0 ? storeScope : null, manualRun: true);
+		var result = await _mintsoftManager.UploadOrdersAsync(storeScope > 0 ? storeScope : null, waitForRun: true);
 
 		await NotifyRunResultAsync(result, "Plugins.MelveVo.Mintsoft.Run.Upload.Result");
 
@@ -530,7 +534,7 @@ public class MintsoftSettingsController : BaseAdminController
 	public virtual async Task<IActionResult> RunTracking()
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-		var result = await _mintsoftManager.DownloadTrackingAsync(storeScope > 0 ? storeScope : null, manualRun: true);
+		var result = await _mintsoftManager.DownloadTrackingAsync(storeScope > 0 ? storeScope : null, waitForRun: true);
 
 		await NotifyRunResultAsync(result, "Plugins.MelveVo.Mintsoft.Run.Tracking.Result");
 
@@ -543,7 +547,7 @@ public class MintsoftSettingsController : BaseAdminController
 	public virtual async Task<IActionResult> RunStock()
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-		var result = await _mintsoftManager.DownloadStockAsync(storeScope > 0 ? storeScope : null, manualRun: true);
+		var result = await _mintsoftManager.DownloadStockAsync(storeScope > 0 ? storeScope : null, waitForRun: true);
 
 		await NotifyRunResultAsync(result, "Plugins.MelveVo.Mintsoft.Run.Stock.Result");
 
