@@ -67,8 +67,8 @@ public abstract class StandInTest : IAsyncLifetime
             if (name == null || Attribute("type") == "checkbox" && !element.Value.Contains("checked"))
                 continue;
             var value = element.Value.StartsWith("<select")
-                ? Regex.Match(element.Value, @"<option selected=""selected"" value=""([^""]*)""|<option value=""([^""]*)""") is var option
-                    ? option.Groups[1].Value + option.Groups[2].Value : ""
+                ? Regex.Match(element.Value, @"<option selected=""selected"" value=""([^""]*)""") is { Success: true } selected
+                    ? selected.Groups[1].Value : Regex.Match(element.Value, @"<option value=""([^""]*)""").Groups[1].Value
                 : element.Value.StartsWith("<textarea")
                     ? WebUtility.HtmlDecode(Regex.Match(element.Value, @">(.*)</textarea>", RegexOptions.Singleline).Groups[1].Value.TrimStart('\r', '\n'))
                     : Attribute("value") ?? "";

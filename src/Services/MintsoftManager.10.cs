@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
 
             await AddOrderNoteAsync(order.Id, $"Order uploaded to Mintsoft. ID: {mintsoftOrderId} - {record.MintsoftOrderNumber}{oStatus} - Auto");
 
-            await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderUpload, MintsoftLogLevel.Information, $"Order {order.CustomOrderNumber} uploaded! MintsoftOrderId: {mintsoftOrderId}{oStatus}{comment}", details, order.Id);
+            await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderUpload, MintsoftLogLevel.Information, $"Order {order.CustomOrderNumber} uploaded! MintsoftOrderId: {mintsoftOrderId}{oStatus} {comment}".TrimEnd(), details, order.Id);
 
             var freshOrder = await _orderService.GetOrderByIdAsync(order.Id);
             if (freshOrder?.OrderStatus == OrderStatus.Cancelled)
