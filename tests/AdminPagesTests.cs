@@ -35,6 +35,7 @@ public class AdminPagesTests : StandInTest
     {
         await SetUpPluginAsync(("OrderUploadModeId", "20"));
 
+        Assert.Contains("Upload to Mintsoft", await GetAsync("/Admin/Order/Edit/8"));
         var refused = JObject.Parse(await PostAsync("/Admin/MintsoftOrderSync/RefreshOrder", ("orderId", "8")));
         Assert.False((bool)refused["result"]);
         Assert.Contains("The order could not be refreshed: The order has not been uploaded to Mintsoft.", Notifications(await GetAsync("/Admin/Order/Edit/8")));

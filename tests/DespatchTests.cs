@@ -77,6 +77,9 @@ public class DespatchTests : StandInTest
         Assert.Contains(await RowsAsync<OrderNote>(), note => note.OrderId == 1 && note.Note.Contains($"Mintsoft order #{uploaded.MintsoftOrderId} was cancelled"));
         Assert.Equal("Despatched", await MintsoftStatusAsync(despatched.MintsoftOrderId.Value));
         Assert.Contains(await RowsAsync<OrderNote>(), note => note.OrderId == 8 && note.Note.Contains("cannot be cancelled in Mintsoft because its status is Despatched"));
+
+        Assert.True((bool)JObject.Parse(await PostAsync("/Admin/MintsoftOrderSync/CancelOrder", ("orderId", "4")))["result"]);
+        Assert.Equal("Cancelled", await MintsoftStatusAsync((await SyncRowAsync(4)).MintsoftOrderId.Value));
     }
 
     [Fact]

@@ -42,8 +42,8 @@ public static class MintsoftApiApp
                 return Results.Content(node?.ToJsonString() ?? "null", "application/json", null, status);
         }
 
-        JsonArray Page(IEnumerable<JsonNode> items, int? pageNo, int? limit) =>
-            new(items.Skip(((pageNo ?? 1) - 1) * (limit ?? 100)).Take(limit ?? 100).Select(item => item.DeepClone()).ToArray());
+        JsonArray Page(IEnumerable<JsonNode> items, int pageNo, int limit) =>
+            new(items.Skip((pageNo - 1) * limit).Take(limit).Select(item => item.DeepClone()).ToArray());
 
         JsonObject? Find(int id) => orders.FirstOrDefault(order => (int?)order["ID"] == id);
 
@@ -135,15 +135,15 @@ public static class MintsoftApiApp
         });
 
         api.MapGet("/Order/Search", (string orderNumber, int? clientId) => Json(Page(orders.Where(order => Same(Text(order, "OrderNumber"), orderNumber) &&
-            (clientId is null or 0 || (int?)order["ClientId"] == clientId)), 1, int.MaxValue)));
+            (clientId == null || (int?)order["ClientId"] == clientId)), 1, int.MaxValue)));
 
-        api.MapGet("/Order/List", (int? orderStatusId, DateTime? sinceLastUpdated, int? pageNo, int? limit, int? clientId) => Json(Page(orders.Where(order =>
-            (orderStatusId == null || (int?)order["OrderStatusId"] == orderStatusId) &&
-            (sinceLastUpdated == null || DateTime.Parse(Text(order, "LastUpdated")!).ToUniversalTime() >= sinceLastUpdated) &&
-            (clientId is null or 0 || (int?)order["ClientId"] == clientId)), pageNo, limit)));
+        api.MapGet("/Order/List", (int orderStatusId, DateTime sinceLastUpdated, int pageNo, int limit, int? clientId) => Json(Page(orders.Where(order =>
+            (int?)order["OrderStatusId"] == orderStatusId &&
+            DateTime.Parse(Text(order, "LastUpdated")!).ToUniversalTime() >= sinceLastUpdated &&
+            (clientId == null || (int?)order["ClientId"] == clientId)), pageNo, limit)));
 
-        api.MapGet("/Product/StockLevels", (int? warehouseId, int? pageNo, int? limit) => Json(Page(data["StockLevels"]!.AsArray()
-            .Where(level => warehouseId is null or 0 || (int?)level!["WarehouseId"] == warehouseId)!, pageNo, limit)));
+        api.MapGet("/Product/StockLevels", (int? warehouseId, int pageNo, int limit) => Json(Page(data["StockLevels"]!.AsArray()
+            .Where(level => warehouseId == null || (int?)level!["WarehouseId"] == warehouseId)!, pageNo, limit)));
 
         //the stand-in's own calls: the person playing the warehouse lists the orders and despatches one
         app.MapGet("/stand-in", () => Json(Page(orders, 1, int.MaxValue)));

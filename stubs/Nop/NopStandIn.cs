@@ -7,7 +7,6 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Configuration;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Catalog;
@@ -38,15 +37,14 @@ namespace Nop.Web.Framework.Infrastructure
 	public static class NopStandInExtensions
 	{
 		/// <summary>
-		/// Registers the stand-in services, loads the plugins of {contentRoot}/Plugins and registers their consumers, validators,
-		/// settings and own startups (ConfigureServices); the startups are kept in PluginsInfo.Startups for Configure
+		/// Registers the stand-in services and the widget settings, loads the plugins of {contentRoot}/Plugins and registers their consumers,
+		/// validators and own startups (ConfigureServices); the startups are kept in PluginsInfo.Startups for Configure
 		/// </summary>
 		public static PluginsInfo AddNopStandIn(this IServiceCollection services, IConfiguration configuration, string contentRoot)
 		{
 			var pluginsInfo = new PluginsInfo(contentRoot);
 
 			services.AddHttpContextAccessor();
-			services.AddRouting();
 			services.AddSingleton(pluginsInfo);
 			services.AddSingleton<NopDataStore>();
 			services.AddSingleton<INopFileProvider>(new NopFileProvider(contentRoot));
@@ -86,10 +84,7 @@ namespace Nop.Web.Framework.Infrastructure
 
 			var types = pluginsInfo.Assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract).ToList();
 
-			//settings of the current store
-			foreach (var type in types.Append(typeof(Core.Domain.Cms.WidgetSettings)).Where(type => typeof(ISettings).IsAssignableFrom(type)))
-				services.AddScoped(type, provider => ((SettingService)provider.GetRequiredService<ISettingService>())
-					.LoadSetting(type, provider.GetRequiredService<IStoreContext>().GetCurrentStoreAsync().GetAwaiter().GetResult()?.Id ?? 0));
+			services.AddScoped(provider => provider.GetRequiredService<ISettingService>().LoadSetting<Core.Domain.Cms.WidgetSettings>());
 
 			//event consumers and validators
 			foreach (var type in types)
@@ -117,15 +112,11 @@ namespace Nop.Web.Framework.Infrastructure
 		public static void UseNopStandIn(this IServiceProvider serviceProvider, string seedFile)
 		{
 			EngineContext.Current.ServiceProvider = serviceProvider;
-			if (string.IsNullOrEmpty(seedFile))
-				return;
-
 			var dataStore = serviceProvider.GetRequiredService<NopDataStore>();
 			var serializer = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } });
 			foreach (var (name, rows) in JObject.Parse(File.ReadAllText(seedFile)))
 			{
-				var type = typeof(BaseEntity).Assembly.GetTypes().FirstOrDefault(type => type.Name == name && type.IsSubclassOf(typeof(BaseEntity)))
-					?? throw new NopException($"Unknown entity '{name}' in {seedFile}");
+				var type = typeof(BaseEntity).Assembly.GetTypes().First(type => type.Name == name && type.IsSubclassOf(typeof(BaseEntity)));
 				foreach (var row in (JArray)rows)
 					dataStore.Insert((BaseEntity)row.ToObject(type, serializer));
 			}

@@ -51,10 +51,7 @@ namespace Nop.Core
 	/// </summary>
 	public partial interface IPagedList<T> : IList<T>
 	{
-		int PageIndex { get; }
-		int PageSize { get; }
 		int TotalCount { get; }
-		int TotalPages { get; }
 	}
 
 	/// <summary>
@@ -62,18 +59,12 @@ namespace Nop.Core
 	/// </summary>
 	public partial class PagedList<T> : List<T>, IPagedList<T>
 	{
-		public PagedList(IEnumerable<T> items, int pageIndex, int pageSize, int totalCount) : base(items)
+		public PagedList(IEnumerable<T> items, int totalCount) : base(items)
 		{
-			PageIndex = pageIndex;
-			PageSize = pageSize;
 			TotalCount = totalCount;
-			TotalPages = (totalCount + pageSize - 1) / pageSize;
 		}
 
-		public int PageIndex { get; }
-		public int PageSize { get; }
 		public int TotalCount { get; }
-		public int TotalPages { get; }
 	}
 
 	/// <summary>
@@ -81,14 +72,8 @@ namespace Nop.Core
 	/// </summary>
 	public partial class CommonHelper
 	{
-		public static string EnsureMaximumLength(string str, int maxLength, string postfix = null)
-		{
-			if (string.IsNullOrEmpty(str) || str.Length <= maxLength)
-				return str;
-
-			var length = maxLength - (postfix?.Length ?? 0);
-			return str[..Math.Max(length, 0)] + postfix;
-		}
+		public static string EnsureMaximumLength(string str, int maxLength) =>
+			string.IsNullOrEmpty(str) || str.Length <= maxLength ? str : str[..maxLength];
 	}
 
 	/// <summary>
@@ -114,9 +99,9 @@ namespace Nop.Core.Caching
 			Key = key;
 		}
 
-		public string Key { get; protected set; }
+		public string Key { get; }
 
-		public int CacheTime { get; set; } = 60;
+		public int CacheTime { get; set; }
 	}
 
 	/// <summary>
@@ -126,13 +111,13 @@ namespace Nop.Core.Caching
 	{
 		CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
 
-		Task<T> GetAsync<T>(CacheKey key, T defaultValue = default);
+		Task<T> GetAsync<T>(CacheKey key, T defaultValue);
 
 		Task SetAsync<T>(CacheKey key, T data);
 
-		Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
+		Task RemoveAsync(CacheKey cacheKey);
 
-		Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
+		Task RemoveByPrefixAsync(string prefix);
 	}
 
 	/// <summary>
@@ -142,13 +127,10 @@ namespace Nop.Core.Caching
 	{
 		protected readonly ConcurrentDictionary<string, (object Value, DateTime ExpiresUtc)> _items = new(StringComparer.OrdinalIgnoreCase);
 
-		protected static string Format(string key, object[] parameters) =>
-			parameters?.Length > 0 ? string.Format(CultureInfo.InvariantCulture, key, parameters) : key;
-
 		public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters) =>
-			new(Format(cacheKey.Key, cacheKeyParameters)) { CacheTime = cacheKey.CacheTime };
+			new(string.Format(CultureInfo.InvariantCulture, cacheKey.Key, cacheKeyParameters));
 
-		public Task<T> GetAsync<T>(CacheKey key, T defaultValue = default)
+		public Task<T> GetAsync<T>(CacheKey key, T defaultValue)
 		{
 			if (_items.TryGetValue(key.Key, out var item) && item.ExpiresUtc > DateTime.UtcNow)
 				return Task.FromResult((T)item.Value);
@@ -158,21 +140,18 @@ namespace Nop.Core.Caching
 
 		public Task SetAsync<T>(CacheKey key, T data)
 		{
-			if (key.CacheTime > 0 && data is not null)
-				_items[key.Key] = (data, DateTime.UtcNow.AddMinutes(key.CacheTime));
-
+			_items[key.Key] = (data, DateTime.UtcNow.AddMinutes(key.CacheTime));
 			return Task.CompletedTask;
 		}
 
-		public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
+		public Task RemoveAsync(CacheKey cacheKey)
 		{
-			_items.TryRemove(Format(cacheKey.Key, cacheKeyParameters), out _);
+			_items.TryRemove(cacheKey.Key, out _);
 			return Task.CompletedTask;
 		}
 
-		public Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
+		public Task RemoveByPrefixAsync(string prefix)
 		{
-			prefix = Format(prefix, prefixParameters);
 			foreach (var key in _items.Keys.Where(key => key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
 				_items.TryRemove(key, out _);
 
@@ -214,7 +193,7 @@ namespace Nop.Core.Infrastructure
 
 		public T Resolve<T>() where T : class
 		{
-			var httpContext = ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext;
+			var httpContext = ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext;
 			return (httpContext?.RequestServices ?? ServiceProvider).GetRequiredService<T>();
 		}
 	}

@@ -5,9 +5,9 @@ namespace Nop.Core.Domain.Catalog
 {
 	public enum ManageInventoryMethod { DontManageStock = 0, ManageStock = 1, ManageStockByAttributes = 2 }
 
-	public enum BackorderMode { NoBackorders = 0, AllowQtyBelow0 = 1 }
+	public enum BackorderMode { NoBackorders = 0 }
 
-	public enum AttributeValueType { Simple = 0, AssociatedToProduct = 10 }
+	public enum AttributeValueType { AssociatedToProduct = 10 }
 
 	public partial class Product : BaseEntity
 	{
@@ -16,8 +16,7 @@ namespace Nop.Core.Domain.Catalog
 		public int StockQuantity { get; set; }
 		public int ManageInventoryMethodId { get; set; }
 		public ManageInventoryMethod ManageInventoryMethod { get => (ManageInventoryMethod)ManageInventoryMethodId; set => ManageInventoryMethodId = (int)value; }
-		public int BackorderModeId { get; set; }
-		public BackorderMode BackorderMode { get => (BackorderMode)BackorderModeId; set => BackorderModeId = (int)value; }
+		public BackorderMode BackorderMode { get; set; }
 		public bool UseMultipleWarehouses { get; set; }
 		public int WarehouseId { get; set; }
 		public bool LimitedToStores { get; set; }
@@ -42,8 +41,7 @@ namespace Nop.Core.Domain.Catalog
 	{
 		public int ProductAttributeMappingId { get; set; }
 		public string Name { get; set; }
-		public int AttributeValueTypeId { get; set; }
-		public AttributeValueType AttributeValueType { get => (AttributeValueType)AttributeValueTypeId; set => AttributeValueTypeId = (int)value; }
+		public AttributeValueType AttributeValueType { get; set; }
 	}
 
 	public partial class ProductWarehouseInventory : BaseEntity
@@ -58,7 +56,6 @@ namespace Nop.Core.Domain.Catalog
 	{
 		public int ProductId { get; set; }
 		public int? CombinationId { get; set; }
-		public int? WarehouseId { get; set; }
 		public int QuantityAdjustment { get; set; }
 		public int StockQuantity { get; set; }
 		public string Message { get; set; }
@@ -89,8 +86,6 @@ namespace Nop.Core.Domain.Common
 		public string KeyGroup { get; set; }
 		public string Key { get; set; }
 		public string Value { get; set; }
-		public int StoreId { get; set; }
-		public DateTime? CreatedOrUpdatedDateUTC { get; set; }
 	}
 
 	public partial class Address : BaseEntity
@@ -138,7 +133,6 @@ namespace Nop.Core.Domain.Localization
 {
 	public partial class LocaleStringResource : BaseEntity
 	{
-		public int LanguageId { get; set; } = 1;
 		public string ResourceName { get; set; }
 		public string ResourceValue { get; set; }
 	}
@@ -171,9 +165,7 @@ namespace Nop.Core.Domain.Security
 	/// </summary>
 	public partial class PermissionRecord : BaseEntity
 	{
-		public string Name { get; set; }
 		public string SystemName { get; set; }
-		public string Category { get; set; }
 	}
 }
 
@@ -184,7 +176,6 @@ namespace Nop.Core.Domain.Messages
 		public string Name { get; set; }
 		public string Subject { get; set; }
 		public string Body { get; set; }
-		public bool IsActive { get; set; } = true;
 	}
 
 	public partial class QueuedEmail : BaseEntity
@@ -289,7 +280,7 @@ namespace Nop.Core.Domain.Orders
 
 namespace Nop.Core.Domain.Payments
 {
-	public enum PaymentStatus { Pending = 10, Authorized = 20, Paid = 30, PartiallyRefunded = 35, Refunded = 40, Voided = 50 }
+	public enum PaymentStatus { Pending = 10, Authorized = 20, Paid = 30, Voided = 50 }
 }
 
 namespace Nop.Core.Domain.ScheduleTasks
@@ -310,7 +301,7 @@ namespace Nop.Core.Domain.ScheduleTasks
 
 namespace Nop.Core.Domain.Shipping
 {
-	public enum ShippingStatus { ShippingNotRequired = 10, NotYetShipped = 20, PartiallyShipped = 25, Shipped = 30, Delivered = 40 }
+	public enum ShippingStatus { NotYetShipped = 20, PartiallyShipped = 25, Shipped = 30 }
 
 	public partial class Shipment : BaseEntity
 	{

@@ -24,8 +24,6 @@ namespace Nop.Data
 
 		Task DeleteAsync(TEntity entity);
 
-		Task DeleteAsync(IList<TEntity> entities);
-
 		Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
 	}
 
@@ -40,7 +38,7 @@ namespace Nop.Data
 		{
 			public List<BaseEntity> Rows { get; } = new();
 			public int NextId { get; set; } = 1;
-			public Dictionary<string, string[]> UniqueIndexes { get; } = new();
+			public List<string[]> UniqueIndexes { get; } = new();
 		}
 
 		#endregion
@@ -71,7 +69,7 @@ namespace Nop.Data
 
 		protected static void CheckUnique(DataTable table, BaseEntity entity)
 		{
-			foreach (var columns in table.UniqueIndexes.Values)
+			foreach (var columns in table.UniqueIndexes)
 			{
 				var values = columns.Select(column => entity.GetType().GetProperty(column)?.GetValue(entity)).ToArray();
 				if (table.Rows.Any(row => row.Id != entity.Id && columns.Select(column => row.GetType().GetProperty(column)?.GetValue(row)).SequenceEqual(values)))
@@ -123,14 +121,8 @@ namespace Nop.Data
 				return table.Rows.RemoveAll(row => predicate(row));
 		}
 
-		public bool TableExists(string name)
-		{
-			lock (_tables)
-				return _tables.ContainsKey(name);
-		}
-
 		/// <summary>
-		/// Applies the create/delete table and unique index expressions of a migration
+		/// Applies the create/delete table and create unique index expressions of a migration
 		/// </summary>
 		public void Apply(IEnumerable<IMigrationExpression> expressions)
 		{
@@ -146,12 +138,8 @@ namespace Nop.Data
 						case DeleteTableExpression delete:
 							_tables.Remove(delete.TableName);
 							break;
-						case CreateIndexExpression index when index.Index.IsUnique && _tables.TryGetValue(index.Index.TableName, out var table):
-							var columns = index.Index.Columns.Select(column => column.Name).ToArray();
-							table.UniqueIndexes[index.Index.Name ?? string.Join(",", columns)] = columns;
-							break;
-						case DeleteIndexExpression index when _tables.TryGetValue(index.Index.TableName, out var table):
-							table.UniqueIndexes.Remove(index.Index.Name ?? string.Join(",", index.Index.Columns.Select(column => column.Name)));
+						case CreateIndexExpression index when index.Index.IsUnique:
+							_tables[index.Index.TableName].UniqueIndexes.Add(index.Index.Columns.Select(column => column.Name).ToArray());
 							break;
 					}
 				}
@@ -195,13 +183,6 @@ namespace Nop.Data
 			return Task.CompletedTask;
 		}
 
-		public Task DeleteAsync(IList<TEntity> entities)
-		{
-			var ids = entities.Select(entity => entity.Id).ToHashSet();
-			_dataStore.Delete(typeof(TEntity), row => ids.Contains(row.Id));
-			return Task.CompletedTask;
-		}
-
 		public Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
 		{
 			var func = predicate.Compile();
@@ -214,29 +195,26 @@ namespace Nop.Data
 	/// </summary>
 	public partial class ExpressionsMigrationContext : IMigrationContext
 	{
-		public IServiceProvider ServiceProvider { get; set; }
+		public IServiceProvider ServiceProvider { get; }
 		public ICollection<IMigrationExpression> Expressions { get; set; } = new List<IMigrationExpression>();
-		public IQuerySchema QuerySchema { get; set; }
+		public IQuerySchema QuerySchema { get; }
 		public string Connection { get; set; }
 	}
 }
 
 namespace Nop.Data.Migrations
 {
-	public enum MigrationProcessType { NoMatter, Installation, Update }
+	public enum MigrationProcessType { Installation }
 
 	/// <summary>
 	/// Migration attribute with the version taken from a date and time
 	/// </summary>
 	public partial class NopMigrationAttribute : MigrationAttribute
 	{
-		public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess = MigrationProcessType.NoMatter)
+		public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess)
 			: base(DateTime.Parse(dateTime, System.Globalization.CultureInfo.InvariantCulture).Ticks, description)
 		{
-			TargetMigrationProcess = targetMigrationProcess;
 		}
-
-		public MigrationProcessType TargetMigrationProcess { get; }
 	}
 }
 
@@ -248,34 +226,10 @@ namespace Nop.Data.Extensions
 	public static class FluentMigratorExtensions
 	{
 		/// <summary>
-		/// Creates the table of an entity: Id identity primary key and a column per public property (enum wrappers left out)
+		/// Creates the table of an entity (the in-memory store keeps whole entities, so no columns are declared)
 		/// </summary>
-		public static ICreateTableWithColumnSyntax TableFor<TEntity>(this ICreateExpressionRoot expressionRoot) where TEntity : BaseEntity
-		{
-			var table = expressionRoot.Table(typeof(TEntity).Name);
-			table.WithColumn(nameof(BaseEntity.Id)).AsInt32().PrimaryKey().Identity();
-
-			foreach (var property in typeof(TEntity).GetProperties().Where(property => property.Name != nameof(BaseEntity.Id) && property.CanWrite))
-			{
-				var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-				if (type.IsEnum)
-					continue;
-
-				var column = table.WithColumn(property.Name);
-				var nullable = type == typeof(string) || type != property.PropertyType;
-				var created = type == typeof(int) ? column.AsInt32()
-					: type == typeof(bool) ? column.AsBoolean()
-					: type == typeof(decimal) ? column.AsDecimal(18, 4)
-					: type == typeof(DateTime) ? column.AsDateTime2()
-					: column.AsString(int.MaxValue);
-				if (nullable)
-					created.Nullable();
-				else
-					created.NotNullable();
-			}
-
-			return table;
-		}
+		public static ICreateTableWithColumnSyntax TableFor<TEntity>(this ICreateExpressionRoot expressionRoot) where TEntity : BaseEntity =>
+			expressionRoot.Table(typeof(TEntity).Name);
 	}
 }
 
@@ -288,18 +242,14 @@ namespace System.Linq
 	{
 		public static Task<List<TSource>> ToListAsync<TSource>(this IQueryable<TSource> source) => Task.FromResult(source.ToList());
 
-		public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
-			Task.FromResult(predicate is null ? source.FirstOrDefault() : source.FirstOrDefault(predicate));
+		public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate) =>
+			Task.FromResult(source.FirstOrDefault(predicate));
 
-		public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate = null) =>
-			Task.FromResult(predicate is null ? source.Count() : source.Count(predicate));
+		public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate) =>
+			Task.FromResult(source.Count(predicate));
 
-		public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize)
-		{
-			pageSize = Math.Max(pageSize, 1);
-			var items = source.Skip(pageIndex * pageSize).Take(pageSize).ToList();
-			return Task.FromResult<IPagedList<TSource>>(new PagedList<TSource>(items, pageIndex, pageSize, source.Count()));
-		}
+		public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize) =>
+			Task.FromResult<IPagedList<TSource>>(new PagedList<TSource>(source.Skip(pageIndex * pageSize).Take(pageSize).ToList(), source.Count()));
 	}
 
 	/// <summary>

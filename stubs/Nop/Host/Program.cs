@@ -26,8 +26,8 @@ public static class NopHost
 	public static WebApplication Create(string[] args)
 	{
 		var commandLine = new ConfigurationBuilder().AddCommandLine(args).Build();
-		var contentRoot = Path.GetFullPath(commandLine["contentRoot"] ?? (Directory.Exists("Plugins") ? Directory.GetCurrentDirectory()
-			: typeof(NopHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(attribute => attribute.Key == "ContentRoot").Value));
+		var contentRoot = Path.GetFullPath(commandLine["contentRoot"]
+			?? typeof(NopHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(attribute => attribute.Key == "ContentRoot").Value);
 		var hostArgs = args.Where((arg, i) => !arg.StartsWith("--contentRoot", StringComparison.OrdinalIgnoreCase)
 			&& (i == 0 || !args[i - 1].Equals("--contentRoot", StringComparison.OrdinalIgnoreCase))).ToArray();
 
@@ -64,7 +64,7 @@ public static class NopHost
 			.Where(type => typeof(IRouteProvider).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract)
 			.Select(type => (IRouteProvider)Activator.CreateInstance(type)).OrderByDescending(routeProvider => routeProvider.Priority))
 			routeProvider.RegisterRoutes(app);
-		app.MapControllerRoute("areaRoute", "{area:exists}/{controller=Plugin}/{action=List}/{id?}");
+		app.MapControllerRoute("areaRoute", "{area:exists}/{controller}/{action}/{id?}");
 		app.MapGet("/", () => Results.Redirect("/Admin/Plugin/List"));
 
 		return app;

@@ -11,13 +11,13 @@ namespace Nop.Services.Catalog
 	{
 		Task<Product> GetProductByIdAsync(int productId);
 
-		Task<string> FormatSkuAsync(Product product, string attributesXml = null);
+		Task<string> FormatSkuAsync(Product product, string attributesXml);
 
 		Task<IList<ProductWarehouseInventory>> GetAllProductWarehouseInventoryRecordsAsync(int productId);
 
-		Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "");
+		Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml, string message);
 
-		Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId = 0, string message = "", int? combinationId = null);
+		Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId, string message, int? combinationId);
 	}
 
 	public partial interface IProductAttributeParser
@@ -88,7 +88,7 @@ namespace Nop.Services.Catalog
 
 		public Task<Product> GetProductByIdAsync(int productId) => _productRepository.GetByIdAsync(productId);
 
-		public async Task<string> FormatSkuAsync(Product product, string attributesXml = null)
+		public async Task<string> FormatSkuAsync(Product product, string attributesXml)
 		{
 			var combination = await FindProductAttributeCombinationAsync(product, attributesXml);
 			return string.IsNullOrEmpty(combination?.Sku) ? product.Sku : combination.Sku;
@@ -97,16 +97,13 @@ namespace Nop.Services.Catalog
 		public Task<IList<ProductWarehouseInventory>> GetAllProductWarehouseInventoryRecordsAsync(int productId) =>
 			Task.FromResult<IList<ProductWarehouseInventory>>(_warehouseInventoryRepository.Table.Where(record => record.ProductId == productId).ToList());
 
-		public async Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "")
+		public async Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml, string message)
 		{
-			if (quantityToChange == 0)
-				return;
-
 			if (product.ManageInventoryMethod == ManageInventoryMethod.ManageStock)
 			{
 				product.StockQuantity += quantityToChange;
 				await _productRepository.UpdateAsync(product);
-				await AddStockQuantityHistoryEntryAsync(product, quantityToChange, product.StockQuantity, product.WarehouseId, message);
+				await AddStockQuantityHistoryEntryAsync(product, quantityToChange, product.StockQuantity, product.WarehouseId, message, null);
 			}
 			else if (product.ManageInventoryMethod == ManageInventoryMethod.ManageStockByAttributes
 				&& await FindProductAttributeCombinationAsync(product, attributesXml) is { } combination)
@@ -117,12 +114,11 @@ namespace Nop.Services.Catalog
 			}
 		}
 
-		public Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId = 0, string message = "", int? combinationId = null) =>
+		public Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId, string message, int? combinationId) =>
 			_stockQuantityHistoryRepository.InsertAsync(new StockQuantityHistory
 			{
 				ProductId = product.Id,
 				CombinationId = combinationId,
-				WarehouseId = warehouseId > 0 ? warehouseId : null,
 				QuantityAdjustment = quantityAdjustment,
 				StockQuantity = stockQuantity,
 				Message = message,
@@ -183,7 +179,7 @@ namespace Nop.Services.Catalog
 				});
 			}
 
-			await _subscriptionRepository.DeleteAsync(subscriptions);
+			await _subscriptionRepository.DeleteAsync(subscription => subscription.ProductId == product.Id);
 			return subscriptions.Count;
 		}
 	}

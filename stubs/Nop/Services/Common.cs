@@ -34,34 +34,16 @@ namespace Nop.Services
 		/// <summary>
 		/// Gets a select list of the enum's values: localized text ("Enum.type.member" resources) and the int value
 		/// </summary>
-		public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true, int[] valuesToExclude = null, bool useLocalization = true)
+		public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true)
 			where TEnum : struct
 		{
 			var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
 			var items = new List<SelectListItem>();
 			foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
-			{
-				var id = Convert.ToInt32(value);
-				if (valuesToExclude?.Contains(id) == true)
-					continue;
-
-				items.Add(new SelectListItem(useLocalization ? await localizationService.GetLocalizedEnumAsync(value) : value.ToString(), id.ToString()));
-			}
+				items.Add(new SelectListItem(await localizationService.GetLocalizedEnumAsync(value), Convert.ToInt32(value).ToString()));
 
 			return new SelectList(items, nameof(SelectListItem.Value), nameof(SelectListItem.Text), markCurrentAsSelected ? Convert.ToInt32(enumObj).ToString() : null);
 		}
-	}
-}
-
-namespace Nop.Services.Extensions
-{
-	/// <summary>
-	/// Enum select list extensions (same as in Nop.Services)
-	/// </summary>
-	public static class EnumSelectListExtensions
-	{
-		public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true, int[] valuesToExclude = null, bool useLocalization = true)
-			where TEnum : struct => SelectListExtensions.ToSelectListAsync(enumObj, markCurrentAsSelected, valuesToExclude, useLocalization);
 	}
 }
 
@@ -79,13 +61,13 @@ namespace Nop.Services.Common
 	/// </summary>
 	public partial interface IGenericAttributeService
 	{
-		Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
+		Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key);
 
-		Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+		Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value);
 	}
 
 	/// <summary>
-	/// Generic attribute service over the GenericAttribute table (key, entity id and group, store)
+	/// Generic attribute service over the GenericAttribute table (key, entity id and group)
 	/// </summary>
 	public partial class GenericAttributeService : IGenericAttributeService
 	{
@@ -96,26 +78,25 @@ namespace Nop.Services.Common
 			_genericAttributeRepository = genericAttributeRepository;
 		}
 
-		protected GenericAttribute Find(BaseEntity entity, string key, int storeId) =>
+		protected GenericAttribute Find(BaseEntity entity, string key) =>
 			_genericAttributeRepository.Table.FirstOrDefault(ga => ga.EntityId == entity.Id && ga.KeyGroup == entity.GetType().Name
-				&& ga.StoreId == storeId && string.Equals(ga.Key, key, StringComparison.OrdinalIgnoreCase));
+				&& string.Equals(ga.Key, key, StringComparison.OrdinalIgnoreCase));
 
-		public Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
+		public Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key)
 		{
-			var attribute = Find(entity, key, storeId);
-			return Task.FromResult(attribute is null ? defaultValue : (TPropType)TypeDescriptor.GetConverter(typeof(TPropType)).ConvertFromInvariantString(attribute.Value));
+			var attribute = Find(entity, key);
+			return Task.FromResult(attribute is null ? default : (TPropType)TypeDescriptor.GetConverter(typeof(TPropType)).ConvertFromInvariantString(attribute.Value));
 		}
 
-		public async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+		public async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value)
 		{
 			var text = Convert.ToString(value, CultureInfo.InvariantCulture);
-			var attribute = Find(entity, key, storeId);
+			var attribute = Find(entity, key);
 			if (attribute is not null && string.IsNullOrEmpty(text))
 				await _genericAttributeRepository.DeleteAsync(attribute);
 			else if (attribute is not null)
 			{
 				attribute.Value = text;
-				attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
 				await _genericAttributeRepository.UpdateAsync(attribute);
 			}
 			else if (!string.IsNullOrEmpty(text))
@@ -124,9 +105,7 @@ namespace Nop.Services.Common
 					EntityId = entity.Id,
 					KeyGroup = entity.GetType().Name,
 					Key = key,
-					Value = text,
-					StoreId = storeId,
-					CreatedOrUpdatedDateUTC = DateTime.UtcNow
+					Value = text
 				});
 		}
 	}
@@ -171,14 +150,14 @@ namespace Nop.Services.Configuration
 
 		T LoadSetting<T>(int storeId = 0) where T : ISettings, new();
 
-		Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
+		Task SaveSettingAsync<T>(T settings) where T : ISettings, new();
 
 		Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new();
 
-		Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId = 0, bool clearCache = true)
+		Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId, bool clearCache)
 			where T : ISettings, new();
 
-		Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
+		Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId) where T : ISettings, new();
 
 		Task DeleteSettingAsync<T>() where T : ISettings, new();
 
@@ -232,12 +211,10 @@ namespace Nop.Services.Configuration
 
 		#region Methods
 
-		/// <summary>
-		/// Loads settings of a type for a store
-		/// </summary>
-		public ISettings LoadSetting(Type type, int storeId = 0)
+		public T LoadSetting<T>(int storeId = 0) where T : ISettings, new()
 		{
-			var settings = (ISettings)Activator.CreateInstance(type);
+			var type = typeof(T);
+			var settings = new T();
 			var values = _settingRepository.Table.Where(setting => setting.StoreId == 0 || setting.StoreId == storeId)
 				.OrderBy(setting => setting.StoreId == storeId ? 0 : 1).ToList();
 
@@ -251,21 +228,19 @@ namespace Nop.Services.Configuration
 			return settings;
 		}
 
-		public T LoadSetting<T>(int storeId = 0) where T : ISettings, new() => (T)LoadSetting(typeof(T), storeId);
-
 		public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new() => Task.FromResult(LoadSetting<T>(storeId));
 
-		public async Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new()
+		public async Task SaveSettingAsync<T>(T settings) where T : ISettings, new()
 		{
 			foreach (var property in typeof(T).GetProperties().Where(property => property.CanRead && property.CanWrite))
-				await SetSettingAsync($"{typeof(T).Name}.{property.Name}", property.GetValue(settings), storeId);
+				await SetSettingAsync($"{typeof(T).Name}.{property.Name}", property.GetValue(settings), 0);
 		}
 
 		public Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)
 			where T : ISettings, new() => SetSettingAsync(GetKey(keySelector), keySelector.Compile()(settings), storeId);
 
-		public async Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId = 0,
-			bool clearCache = true) where T : ISettings, new()
+		public async Task SaveSettingOverridablePerStoreAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, bool overrideForStore, int storeId,
+			bool clearCache) where T : ISettings, new()
 		{
 			if (overrideForStore || storeId == 0)
 				await SaveSettingAsync(settings, keySelector, storeId, clearCache);
@@ -273,7 +248,7 @@ namespace Nop.Services.Configuration
 				await _settingRepository.DeleteAsync(setting);
 		}
 
-		public Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new() =>
+		public Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId) where T : ISettings, new() =>
 			Task.FromResult(Find(GetKey(keySelector), storeId) is not null);
 
 		public Task DeleteSettingAsync<T>() where T : ISettings, new() =>
@@ -416,7 +391,7 @@ namespace Nop.Services.Html
 {
 	public partial interface IHtmlFormatter
 	{
-		string ConvertHtmlToPlainText(string text, bool decode = false, bool replaceAnchorTags = false);
+		string ConvertHtmlToPlainText(string text, bool decode, bool replaceAnchorTags);
 	}
 
 	/// <summary>
@@ -424,18 +399,10 @@ namespace Nop.Services.Html
 	/// </summary>
 	public partial class HtmlFormatter : IHtmlFormatter
 	{
-		public string ConvertHtmlToPlainText(string text, bool decode = false, bool replaceAnchorTags = false)
+		public string ConvertHtmlToPlainText(string text, bool decode, bool replaceAnchorTags)
 		{
-			if (string.IsNullOrEmpty(text))
-				return string.Empty;
-
-			if (replaceAnchorTags)
-				text = Regex.Replace(text, "<a[^>]*href=\"([^\"]*)\"[^>]*>(.*?)</a>", "$2 ($1)", RegexOptions.IgnoreCase);
-
 			text = Regex.Replace(text, "<br\\s*/?>|</p>", "\n", RegexOptions.IgnoreCase);
-			text = Regex.Replace(text, "<[^>]+>", string.Empty);
-
-			return decode ? WebUtility.HtmlDecode(text) : text;
+			return WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]+>", string.Empty));
 		}
 	}
 }
@@ -446,13 +413,13 @@ namespace Nop.Services.Localization
 	{
 		Task<string> GetResourceAsync(string resourceKey);
 
-		Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
+		Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct;
 
-		Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+		Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
 
-		Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+		Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
 
-		Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
+		Task DeleteLocaleResourcesAsync(IList<string> resourceNames);
 	}
 
 	/// <summary>
@@ -472,10 +439,10 @@ namespace Nop.Services.Localization
 
 		public Task<string> GetResourceAsync(string resourceKey) => Task.FromResult(Find(resourceKey)?.ResourceValue ?? resourceKey);
 
-		public Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct =>
+		public Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct =>
 			Task.FromResult(Find($"Enum.{typeof(TEnum).FullName}.{enumValue}")?.ResourceValue ?? enumValue.ToString());
 
-		public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+		public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources)
 		{
 			foreach (var (name, value) in resources)
 			{
@@ -489,10 +456,10 @@ namespace Nop.Services.Localization
 			}
 		}
 
-		public Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null) =>
+		public Task DeleteLocaleResourcesAsync(string resourceNamePrefix) =>
 			_resourceRepository.DeleteAsync(resource => resource.ResourceName.StartsWith(resourceNamePrefix, StringComparison.OrdinalIgnoreCase));
 
-		public Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null) =>
+		public Task DeleteLocaleResourcesAsync(IList<string> resourceNames) =>
 			_resourceRepository.DeleteAsync(resource => resourceNames.Contains(resource.ResourceName, StringComparer.OrdinalIgnoreCase));
 	}
 }
@@ -504,7 +471,7 @@ namespace Nop.Services.Logging
 	/// </summary>
 	public partial interface ILogger
 	{
-		Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+		Task ErrorAsync(string message, Exception exception);
 	}
 
 	/// <summary>
@@ -519,8 +486,8 @@ namespace Nop.Services.Logging
 			_logRepository = logRepository;
 		}
 
-		public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) =>
-			_logRepository.InsertAsync(new Log { ShortMessage = message, FullMessage = exception?.ToString(), CreatedOnUtc = DateTime.UtcNow });
+		public Task ErrorAsync(string message, Exception exception) =>
+			_logRepository.InsertAsync(new Log { ShortMessage = message, FullMessage = exception.ToString(), CreatedOnUtc = DateTime.UtcNow });
 	}
 }
 
@@ -550,16 +517,10 @@ namespace Nop.Services.Security
 	{
 		public PermissionConfig(string name, string systemName, string category, params string[] defaultCustomerRoles)
 		{
-			Name = name;
 			SystemName = systemName;
-			Category = category;
-			DefaultCustomerRoles = defaultCustomerRoles;
 		}
 
-		public string Name { get; }
 		public string SystemName { get; }
-		public string Category { get; }
-		public string[] DefaultCustomerRoles { get; }
 	}
 
 	/// <summary>
@@ -606,7 +567,7 @@ namespace Nop.Services.Security
 		public async Task InstallPermissionsAsync(IPermissionConfigManager permissionConfigManager)
 		{
 			foreach (var config in permissionConfigManager.AllConfigs.Where(config => !_permissionRecordRepository.Table.Any(record => record.SystemName == config.SystemName)))
-				await _permissionRecordRepository.InsertAsync(new PermissionRecord { Name = config.Name, SystemName = config.SystemName, Category = config.Category });
+				await _permissionRecordRepository.InsertAsync(new PermissionRecord { SystemName = config.SystemName });
 		}
 
 		public async Task UninstallPermissionsAsync(IPermissionConfigManager permissionConfigManager)

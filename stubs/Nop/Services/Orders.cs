@@ -24,7 +24,7 @@ namespace Nop.Services.Orders
 
 		Task<IList<Order>> GetOrdersByIdsAsync(int[] orderIds);
 
-		Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isShipEnabled = null);
+		Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isShipEnabled);
 
 		Task<int> GetTotalNumberOfItemsCanBeAddedToShipmentAsync(OrderItem orderItem);
 
@@ -42,7 +42,6 @@ namespace Nop.Services.Orders
 		protected readonly IRepository<OrderItem> _orderItemRepository;
 		protected readonly IRepository<OrderNote> _orderNoteRepository;
 		protected readonly IRepository<Product> _productRepository;
-		protected readonly IRepository<Shipment> _shipmentRepository;
 		protected readonly IRepository<ShipmentItem> _shipmentItemRepository;
 
 		#endregion
@@ -53,14 +52,12 @@ namespace Nop.Services.Orders
 			IRepository<OrderItem> orderItemRepository,
 			IRepository<OrderNote> orderNoteRepository,
 			IRepository<Product> productRepository,
-			IRepository<Shipment> shipmentRepository,
 			IRepository<ShipmentItem> shipmentItemRepository)
 		{
 			_orderRepository = orderRepository;
 			_orderItemRepository = orderItemRepository;
 			_orderNoteRepository = orderNoteRepository;
 			_productRepository = productRepository;
-			_shipmentRepository = shipmentRepository;
 			_shipmentItemRepository = shipmentItemRepository;
 		}
 
@@ -73,12 +70,11 @@ namespace Nop.Services.Orders
 		public Task<IList<Order>> GetOrdersByIdsAsync(int[] orderIds) =>
 			Task.FromResult<IList<Order>>(_orderRepository.Table.Where(order => orderIds.Contains(order.Id)).ToList());
 
-		public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isShipEnabled = null)
+		public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId, bool? isShipEnabled)
 		{
 			var shipEnabled = _productRepository.Table.Where(product => product.IsShipEnabled).Select(product => product.Id).ToHashSet();
 			return Task.FromResult<IList<OrderItem>>(_orderItemRepository.Table
-				.Where(item => item.OrderId == orderId && (isShipEnabled == null || shipEnabled.Contains(item.ProductId) == isShipEnabled))
-				.ToList());
+				.Where(item => item.OrderId == orderId && shipEnabled.Contains(item.ProductId) == isShipEnabled).ToList());
 		}
 
 		/// <summary>
@@ -148,10 +144,7 @@ namespace Nop.Services.Orders
 		/// </summary>
 		public async Task ShipAsync(Shipment shipment, bool notifyCustomer)
 		{
-			var order = await _orderRepository.GetByIdAsync(shipment.OrderId) ?? throw new ArgumentException("Order cannot be loaded");
-			if (shipment.ShippedDateUtc.HasValue)
-				throw new NopException("This shipment is already shipped");
-
+			var order = await _orderRepository.GetByIdAsync(shipment.OrderId);
 			shipment.ShippedDateUtc = DateTime.UtcNow;
 			await _shipmentRepository.UpdateAsync(shipment);
 
@@ -173,9 +166,6 @@ namespace Nop.Services.Orders
 		public async Task CancelOrderAsync(Order order, bool notifyCustomer)
 		{
 			var previousStatus = order.OrderStatus;
-			if (previousStatus == OrderStatus.Cancelled)
-				return;
-
 			order.OrderStatus = OrderStatus.Cancelled;
 			await _orderRepository.UpdateAsync(order);
 			await AddOrderNoteAsync(order, $"Order status has been changed to {OrderStatus.Cancelled}");
@@ -293,7 +283,7 @@ namespace Nop.Services.Messages
 	{
 		Task AddShipmentTokensAsync(IList<Token> tokens, Shipment shipment);
 
-		Task<IEnumerable<string>> GetListOfAllowedTokensAsync(IEnumerable<string> tokenGroups = null);
+		Task<IEnumerable<string>> GetListOfAllowedTokensAsync(IEnumerable<string> tokenGroups);
 	}
 
 	/// <summary>
@@ -334,7 +324,7 @@ namespace Nop.Services.Messages
 			await _eventPublisher.PublishAsync(new EntityTokensAddedEvent<Shipment>(shipment, tokens));
 		}
 
-		public async Task<IEnumerable<string>> GetListOfAllowedTokensAsync(IEnumerable<string> tokenGroups = null)
+		public async Task<IEnumerable<string>> GetListOfAllowedTokensAsync(IEnumerable<string> tokenGroups)
 		{
 			var tokens = _shipmentTokens.Select(token => $"%{token}%").ToList();
 			var additionalTokens = new AdditionalTokensAddedEvent { TokenGroups = tokenGroups };
@@ -372,11 +362,11 @@ namespace Nop.Services.Messages
 				htmlEncode && !token.NeverHtmlEncoded ? WebUtility.HtmlEncode(token.Value?.ToString()) : token.Value?.ToString()));
 
 		/// <summary>
-		/// Queues the shipment e-mail to the customer; returns the queued e-mail id (0 without an active template)
+		/// Queues the shipment e-mail to the customer; returns the queued e-mail id (0 without the template)
 		/// </summary>
 		public async Task<int> SendShipmentSentCustomerNotificationAsync(Shipment shipment)
 		{
-			var template = _messageTemplateRepository.Table.FirstOrDefault(template => template.Name == MessageTemplateSystemNames.SHIPMENT_SENT_CUSTOMER_NOTIFICATION && template.IsActive);
+			var template = _messageTemplateRepository.Table.FirstOrDefault(template => template.Name == MessageTemplateSystemNames.SHIPMENT_SENT_CUSTOMER_NOTIFICATION);
 			if (template is null)
 				return 0;
 
@@ -433,9 +423,7 @@ namespace Nop.Services.Messages
 
 		protected void Notify(NotifyType type, string message)
 		{
-			if (_httpContextAccessor.HttpContext is not { } httpContext)
-				return;
-
+			var httpContext = _httpContextAccessor.HttpContext;
 			var tempData = httpContext.RequestServices.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(httpContext);
 			var messages = tempData.ContainsKey(TempDataKey)
 				? JsonConvert.DeserializeObject<List<NotifyData>>(tempData[TempDataKey].ToString())
@@ -465,7 +453,7 @@ namespace Nop.Services.Payments
 
 	public partial interface IPaymentPluginManager
 	{
-		Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
+		Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName);
 	}
 
 	/// <summary>
@@ -480,7 +468,7 @@ namespace Nop.Services.Payments
 			_pluginService = pluginService;
 		}
 
-		public async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0) =>
+		public async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName) =>
 			await _pluginService.GetPluginDescriptorBySystemNameAsync<IPaymentMethod>(systemName) is { Installed: true } descriptor
 				? _pluginService.GetPluginInstance<IPaymentMethod>(descriptor)
 				: null;

@@ -2,7 +2,6 @@
 using System.Reflection;
 using System.Runtime.Loader;
 using FluentMigrator;
-using FluentMigrator.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -56,9 +55,7 @@ namespace Nop.Services.Plugins
 		public string FriendlyName { get; set; }
 		public string SystemName { get; set; }
 		public string Version { get; set; }
-		public IList<string> SupportedVersions { get; set; }
 		public string Author { get; set; }
-		public int DisplayOrder { get; set; }
 		public string FileName { get; set; }
 		public string Description { get; set; }
 
@@ -82,14 +79,10 @@ namespace Nop.Services.Plugins
 	{
 		public PluginsInfo(string contentRoot)
 		{
-			var folder = Path.Combine(contentRoot, "Plugins");
-			foreach (var file in System.IO.Directory.Exists(folder) ? System.IO.Directory.GetDirectories(folder).Select(dir => Path.Combine(dir, "plugin.json")).Where(File.Exists) : Enumerable.Empty<string>())
+			foreach (var file in System.IO.Directory.GetDirectories(Path.Combine(contentRoot, "Plugins")).Select(dir => Path.Combine(dir, "plugin.json")).Where(File.Exists))
 			{
 				var descriptor = JsonConvert.DeserializeObject<PluginDescriptor>(File.ReadAllText(file));
 				var path = Path.Combine(Path.GetDirectoryName(file), descriptor.FileName);
-				if (!File.Exists(path))
-					continue;
-
 				Assembly assembly;
 				try
 				{
@@ -160,11 +153,11 @@ namespace Nop.Services.Plugins
 
 		#region Utilities
 
-		protected void ApplyMigrations(PluginDescriptor descriptor, bool up, params MigrationProcessType[] processTypes)
+		protected void ApplyMigrations(PluginDescriptor descriptor, bool up)
 		{
 			var migrations = descriptor.PluginType.Assembly.GetTypes()
 				.Select(type => (Type: type, Attribute: type.GetCustomAttribute<NopMigrationAttribute>()))
-				.Where(migration => migration.Attribute is not null && processTypes.Contains(migration.Attribute.TargetMigrationProcess))
+				.Where(migration => migration.Attribute is not null)
 				.OrderBy(migration => migration.Attribute.Version).ToList();
 			if (!up)
 				migrations.Reverse();
@@ -172,7 +165,7 @@ namespace Nop.Services.Plugins
 			foreach (var (type, _) in migrations)
 			{
 				var migration = (IMigration)ActivatorUtilities.CreateInstance(_serviceProvider, type);
-				var context = new ExpressionsMigrationContext { ServiceProvider = _serviceProvider };
+				var context = new ExpressionsMigrationContext();
 				if (up)
 					migration.GetUpExpressions(context);
 				else
@@ -214,7 +207,7 @@ namespace Nop.Services.Plugins
 
 		public async Task InstallPluginAsync(PluginDescriptor descriptor)
 		{
-			ApplyMigrations(descriptor, true, MigrationProcessType.NoMatter, MigrationProcessType.Installation);
+			ApplyMigrations(descriptor, true);
 			await GetPluginInstance<IPlugin>(descriptor).InstallAsync();
 			foreach (var manager in GetPermissionConfigManagers(descriptor))
 				await _permissionService.InstallPermissionsAsync(manager);
@@ -228,7 +221,7 @@ namespace Nop.Services.Plugins
 			await GetPluginInstance<IPlugin>(descriptor).UninstallAsync();
 			foreach (var manager in GetPermissionConfigManagers(descriptor))
 				await _permissionService.UninstallPermissionsAsync(manager);
-			ApplyMigrations(descriptor, false, MigrationProcessType.NoMatter, MigrationProcessType.Installation, MigrationProcessType.Update);
+			ApplyMigrations(descriptor, false);
 
 			descriptor.Installed = false;
 			descriptor.InstalledVersion = null;
@@ -236,7 +229,6 @@ namespace Nop.Services.Plugins
 
 		public async Task UpdatePluginAsync(PluginDescriptor descriptor)
 		{
-			ApplyMigrations(descriptor, true, MigrationProcessType.Update);
 			await GetPluginInstance<IPlugin>(descriptor).UpdateAsync(descriptor.InstalledVersion, descriptor.Version);
 			descriptor.InstalledVersion = descriptor.Version;
 		}
@@ -257,8 +249,6 @@ namespace Nop.Services.Cms
 		Task<IList<string>> GetWidgetZonesAsync();
 
 		Type GetWidgetViewComponent(string widgetZone);
-
-		bool HideInWidgetList { get; }
 	}
 }
 
@@ -322,7 +312,7 @@ namespace Nop.Services.ScheduleTasks
 		{
 			var parts = typeName.Split(',', 2, StringSplitOptions.TrimEntries);
 			return AppDomain.CurrentDomain.GetAssemblies()
-				.Where(assembly => parts.Length < 2 || assembly.GetName().Name == parts[1])
+				.Where(assembly => assembly.GetName().Name == parts[1])
 				.Select(assembly => assembly.GetType(parts[0]))
 				.FirstOrDefault(type => type is not null);
 		}
@@ -346,8 +336,6 @@ namespace Nop.Services.ScheduleTasks
 			catch (Exception exception)
 			{
 				await scope.ServiceProvider.GetRequiredService<ILogger>().ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
-				if (task.StopOnError)
-					task.Enabled = false;
 			}
 
 			task.LastEndUtc = DateTime.UtcNow;

@@ -32,15 +32,7 @@ namespace Nop.Web.Framework
 			_customerRepository = customerRepository;
 		}
 
-		public async Task<Customer> GetCurrentCustomerAsync()
-		{
-			if (_customerRepository.Table.OrderBy(customer => customer.Id).FirstOrDefault() is { } customer)
-				return customer;
-
-			customer = new Customer { Email = "admin@example.com" };
-			await _customerRepository.InsertAsync(customer);
-			return customer;
-		}
+		public Task<Customer> GetCurrentCustomerAsync() => Task.FromResult(_customerRepository.Table.OrderBy(customer => customer.Id).First());
 	}
 
 	/// <summary>
@@ -63,11 +55,8 @@ namespace Nop.Web.Framework
 
 		public Task<Store> GetCurrentStoreAsync() => Task.FromResult(_storeRepository.Table.OrderBy(store => store.Id).FirstOrDefault());
 
-		public async Task<int> GetActiveStoreScopeConfigurationAsync()
-		{
-			var storeId = await _genericAttributeService.GetAttributeAsync<int>(await _workContext.GetCurrentCustomerAsync(), STORE_SCOPE_ATTRIBUTE);
-			return _storeRepository.Table.Any(store => store.Id == storeId) ? storeId : 0;
-		}
+		public async Task<int> GetActiveStoreScopeConfigurationAsync() =>
+			await _genericAttributeService.GetAttributeAsync<int>(await _workContext.GetCurrentCustomerAsync(), STORE_SCOPE_ATTRIBUTE);
 
 		public async Task SetActiveStoreScopeConfigurationAsync(int storeId) =>
 			await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), STORE_SCOPE_ATTRIBUTE, storeId);
@@ -133,7 +122,7 @@ namespace Nop.Web.Framework.Models
 	/// </summary>
 	public abstract partial record BaseNopEntityModel : BaseNopModel
 	{
-		public virtual int Id { get; set; }
+		public int Id { get; set; }
 	}
 
 	/// <summary>
@@ -141,11 +130,9 @@ namespace Nop.Web.Framework.Models
 	/// </summary>
 	public abstract partial record BaseSearchModel : BaseNopModel
 	{
-		public string Draw { get; set; }
+		public int Page { get; set; }
 
-		public int Page { get; set; } = 1;
-
-		public int PageSize { get; set; } = 15;
+		public int PageSize { get; set; }
 
 		public void SetGridPageSize()
 		{
@@ -161,8 +148,6 @@ namespace Nop.Web.Framework.Models
 	{
 		public IEnumerable<T> Data { get; set; }
 
-		public string Draw { get; set; }
-
 		public int RecordsFiltered { get; set; }
 
 		public int RecordsTotal { get; set; }
@@ -177,7 +162,7 @@ namespace Nop.Web.Framework.Models.Extensions
 	public static partial class ModelExtensions
 	{
 		/// <summary>
-		/// Fills a grid list model: data, draw and the total count of the paged list
+		/// Fills a grid list model: data and the total count of the paged list
 		/// </summary>
 		public static async Task<TListModel> PrepareToGridAsync<TListModel, TModel, TObject>(this TListModel listModel, BaseSearchModel searchModel,
 			IPagedList<TObject> objectList, Func<IAsyncEnumerable<TModel>> dataFillFunction)
@@ -188,8 +173,7 @@ namespace Nop.Web.Framework.Models.Extensions
 				data.Add(item);
 
 			listModel.Data = data;
-			listModel.Draw = searchModel?.Draw;
-			listModel.RecordsTotal = objectList?.TotalCount ?? 0;
+			listModel.RecordsTotal = objectList.TotalCount;
 			listModel.RecordsFiltered = listModel.RecordsTotal;
 
 			return listModel;
@@ -202,7 +186,6 @@ namespace Nop.Web.Framework.Mvc.Filters
 	/// <summary>
 	/// Refuses the request (403) when the current customer lacks the permission
 	/// </summary>
-	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
 	public partial class CheckPermissionAttribute : Attribute, IAsyncAuthorizationFilter
 	{
 		public CheckPermissionAttribute(string permissionSystemName)
@@ -229,19 +212,15 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
 	{
 		public NopResourceDisplayNameAttribute(string resourceKey) : base(resourceKey)
 		{
-			ResourceKey = resourceKey;
 		}
 
-		public string ResourceKey { get; }
-
 		public override string DisplayName =>
-			EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).GetAwaiter().GetResult();
+			EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(DisplayNameValue).GetAwaiter().GetResult();
 	}
 
 	/// <summary>
 	/// Marks a string property whose posted value is kept as typed (the stand-in trims nothing)
 	/// </summary>
-	[AttributeUsage(AttributeTargets.Property)]
 	public partial class NoTrimAttribute : Attribute
 	{
 	}
@@ -261,7 +240,7 @@ namespace Nop.Web.Framework.Mvc.Routing
 
 	public partial interface INopUrlHelper
 	{
-		string RouteUrl(string routeName, object values = null);
+		string RouteUrl(string routeName);
 	}
 
 	/// <summary>
@@ -276,7 +255,7 @@ namespace Nop.Web.Framework.Mvc.Routing
 			_linkGenerator = linkGenerator;
 		}
 
-		public string RouteUrl(string routeName, object values = null) => _linkGenerator.GetPathByRouteValues(routeName, values);
+		public string RouteUrl(string routeName) => _linkGenerator.GetPathByRouteValues(routeName, null);
 	}
 }
 
@@ -322,7 +301,7 @@ namespace Nop.Web.Areas.Admin.Models.Orders
 
 namespace Nop.Web.Areas.Admin.Models.Common
 {
-	public enum SystemWarningLevel { Pass, Recommendation, CopyrightRemovalKey, Warning, Fail }
+	public enum SystemWarningLevel { CopyrightRemovalKey }
 
 	public partial record SystemWarningModel : BaseNopModel
 	{

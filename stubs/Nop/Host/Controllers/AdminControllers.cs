@@ -49,12 +49,8 @@ public class PluginController : BaseAdminController
 
 	protected async Task<IActionResult> ChangeAsync(string systemName, Func<PluginDescriptor, Task> change, string done)
 	{
-		var descriptor = (await _pluginService.GetPluginDescriptorsAsync()).FirstOrDefault(descriptor => descriptor.SystemName == systemName);
-		if (descriptor is not null)
-		{
-			await change(descriptor);
-			_notificationService.SuccessNotification($"The plugin has been {done}");
-		}
+		await change((await _pluginService.GetPluginDescriptorsAsync()).First(descriptor => descriptor.SystemName == systemName));
+		_notificationService.SuccessNotification($"The plugin has been {done}");
 
 		return RedirectToAction(nameof(List));
 	}
@@ -78,10 +74,10 @@ public class CommonController : BaseAdminController
 		_storeContext = storeContext;
 	}
 
-	public async Task<IActionResult> SetStoreScope(int storeId, string returnUrl = "")
+	public async Task<IActionResult> SetStoreScope(int storeId, string returnUrl)
 	{
 		await _storeContext.SetActiveStoreScopeConfigurationAsync(storeId);
-		return Url.IsLocalUrl(returnUrl) ? Redirect(returnUrl) : RedirectToAction("List", "Plugin");
+		return Redirect(returnUrl);
 	}
 }
 
@@ -142,14 +138,12 @@ public class OrderController : BaseAdminController
 
 	public async Task<IActionResult> Edit(int id)
 	{
-		if (await _orderRepository.GetByIdAsync(id) is not { } order)
-			return RedirectToAction(nameof(List));
-
+		var order = await _orderRepository.GetByIdAsync(id);
 		var items = new List<(OrderItem, string, string)>();
 		foreach (var item in _orderItemRepository.Table.Where(item => item.OrderId == id))
 		{
 			var product = await _productService.GetProductByIdAsync(item.ProductId);
-			items.Add((item, product?.Name, product is null ? null : await _productService.FormatSkuAsync(product, item.AttributesXml)));
+			items.Add((item, product.Name, await _productService.FormatSkuAsync(product, item.AttributesXml)));
 		}
 
 		var shipments = _shipmentRepository.Table.Where(shipment => shipment.OrderId == id).ToList();
@@ -164,11 +158,8 @@ public class OrderController : BaseAdminController
 	[HttpPost]
 	public async Task<IActionResult> Cancel(int id)
 	{
-		if (await _orderRepository.GetByIdAsync(id) is { } order)
-		{
-			await _orderProcessingService.CancelOrderAsync(order, false);
-			_notificationService.SuccessNotification("The order has been cancelled");
-		}
+		await _orderProcessingService.CancelOrderAsync(await _orderRepository.GetByIdAsync(id), false);
+		_notificationService.SuccessNotification("The order has been cancelled");
 
 		return RedirectToAction(nameof(Edit), new { id });
 	}
@@ -214,11 +205,9 @@ public class ScheduleTaskController : BaseAdminController
 	[HttpPost]
 	public async Task<IActionResult> RunNow(int id)
 	{
-		if ((await _scheduleTaskService.GetAllTasksAsync()).FirstOrDefault(task => task.Id == id) is { } task)
-		{
-			await _scheduleTaskRunner.ExecuteAsync(task);
-			_notificationService.SuccessNotification($"The task '{task.Name}' has run");
-		}
+		var task = (await _scheduleTaskService.GetAllTasksAsync()).First(item => item.Id == id);
+		await _scheduleTaskRunner.ExecuteAsync(task);
+		_notificationService.SuccessNotification($"The task '{task.Name}' has run");
 
 		return RedirectToAction(nameof(List));
 	}
