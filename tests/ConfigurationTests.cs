@@ -94,7 +94,10 @@ public class ConfigurationTests : StandInTest
         var failed = Notifications(await ConfigureAsync("check-connection", ("ApiKey", "wrong-key"))).ToList();
         Assert.Contains(failed, text => text.Contains("Mintsoft connection failed: HTTP 401") && text.Contains("Authorization has been denied"));
 
-        failed = Notifications(await ConfigureAsync("check-connection", ("ApiKey", ""), ("Username", "warehouse"), ("Password", "warehouse-pass"))).ToList();
-        Assert.Contains("Connected to Mintsoft: 3 warehouses.", failed);
+        var connected = Notifications(await ConfigureAsync("check-connection", ("ApiKey", ""), ("Username", "warehouse"), ("Password", "warehouse-pass")));
+        Assert.Contains("Connected to Mintsoft: 3 warehouses.", connected);
+
+        failed = Notifications(await ConfigureAsync("check-connection", ("ApiUrl", "http://127.0.0.1:1/api/"))).ToList();
+        Assert.Contains(failed, text => text.StartsWith("Mintsoft connection failed: Mintsoft could not be reached"));
     }
 }

@@ -38,6 +38,19 @@ public class UploadTests : StandInTest
     }
 
     [Fact]
+    public async Task AutomaticQueueTakesPaidOrdersFromTheDateWithAuthorizedAndPickupOrdersAsSet()
+    {
+        await SetUpPluginAsync(("UploadOrdersFromDate", "2025-11-01T12:00"), ("UploadAuthorizedOrders", "true"), ("SkipPickupInStoreOrders", "true"));
+
+        await ConfigureAsync("run-upload");
+        Assert.Equal([6, 7, 8], (await RowsAsync<MintsoftOrderSync>()).Select(row => row.OrderId).Order());
+
+        await ConfigureAsync("save", ("SkipPickupInStoreOrders", "false"));
+        Assert.Contains("Order upload: 1 processed, 1 uploaded, 0 failed, 0 skipped.", Notifications(await ConfigureAsync("run-upload")));
+        Assert.Equal(MintsoftSyncStatus.Uploaded, (await SyncRowAsync(3)).Status);
+    }
+
+    [Fact]
     public async Task RejectedOrderIsRetriedWhenDueAndAbandonedAfterTheMaximumAttempts()
     {
         await SetUpPluginAsync(("MaxUploadAttempts", "2"));
