@@ -291,7 +291,7 @@ namespace Nop.Services.Messages
 	/// </summary>
 	public partial class MessageTokenProvider : IMessageTokenProvider
 	{
-		protected static readonly string[] _shipmentTokens = ["{StoreName}", "{StoreUrl}", "{OrderNumber}", "{CustomerEmail}", "{ShipmentNumber}", "{TrackingNumber}", "{TrackingUrl}"];
+		protected static readonly string[] _shipmentTokens = ["{StoreName}", "{StoreUrl}", "{OrderNumber}", "{CustomerEmail}", "{ShipmentNumber}", "{TrackingNumber}"];
 
 		protected readonly IEventPublisher _eventPublisher;
 		protected readonly IRepository<Customer> _customerRepository;
@@ -310,16 +310,16 @@ namespace Nop.Services.Messages
 		}
 
 		/// <summary>
-		/// Adds the shipment tokens; {TrackingUrl} is the shipping provider's URL (none in the stand-in)
+		/// Adds the shipment tokens
 		/// </summary>
 		public async Task AddShipmentTokensAsync(IList<Token> tokens, Shipment shipment)
 		{
 			var order = await _orderRepository.GetByIdAsync(shipment.OrderId);
 			var store = await _storeRepository.GetByIdAsync(order.StoreId);
 			var customer = await _customerRepository.GetByIdAsync(order.CustomerId);
-			var values = new object[] { store?.Name, store?.Url, order.CustomOrderNumber, customer?.Email, shipment.Id, shipment.TrackingNumber, string.Empty };
+			var values = new object[] { store?.Name, store?.Url, order.CustomOrderNumber, customer?.Email, shipment.Id, shipment.TrackingNumber };
 			for (var i = 0; i < _shipmentTokens.Length; i++)
-				tokens.Add(new Token(_shipmentTokens[i], values[i], i == 1 || i == 6));
+				tokens.Add(new Token(_shipmentTokens[i], values[i], i == 1));
 
 			await _eventPublisher.PublishAsync(new EntityTokensAddedEvent<Shipment>(shipment, tokens));
 		}
