@@ -39,7 +39,6 @@ namespace Nop.Core.Domain.Catalog
 	/// </summary>
 	public partial class ProductAttributeValue : BaseEntity
 	{
-		public int ProductAttributeMappingId { get; set; }
 		public string Name { get; set; }
 		public AttributeValueType AttributeValueType { get; set; }
 	}
