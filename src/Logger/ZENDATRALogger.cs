@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Logger
                 if (!_showDebugInfo) 
                     return;
 
-                message = $"# {DateTime.Now:yyyy-MM-dd-hh-mm-ss} {Environment.NewLine}{message}";                
+                message = $"# {DateTime.Now:yyyy-MM-dd-HH-mm-ss} {Environment.NewLine}{message}";                
                 await _lock.WaitAsync();
                 try
                 {

@@ -100,8 +100,6 @@ public partial class MintsoftManager
                 continue;
             }
 
-            processed++;
-
             //the first matching synced item can be taken if another config uses the same combination id
             var isAlreadyHandled = stockItem.CombinationId is null
                 ? !handledProductIds.Add(stockItem.ProductId)
@@ -109,6 +107,8 @@ public partial class MintsoftManager
 
             if (isAlreadyHandled)
                 continue;
+
+            processed++;
 
             if (stockItem.CombinationId is null && stockItem.UseMultipleWarehouses)
             {

@@ -218,7 +218,6 @@ public partial class MintsoftManager
                 await _logService.LogAsync(settings, store.Id, MintsoftLogType.Tracking, MintsoftLogLevel.Warning,
                     $"Only the first {MintsoftDefaults.MaxOrderListPages * MintsoftDefaults.OrderListPageSize} despatched orders were checked for store {store.Name}." +
                     " The remaining despatched orders will be checked during the next run.");
-                listRead = true;
             }
         }
         //records not reported shipped in the despatched order list (a cancelled order for example) are checked

@@ -120,8 +120,8 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             }
 
             var result = await _productService.GetAllProductWarehouseInventoryRecordsAsync(product.Id);
-            var record = result.FirstOrDefault((record) => record.StockQuantity >= quantity)
-                ?? result.OrderByDescending((record) => record.ReservedQuantity).FirstOrDefault();
+            var record = result.FirstOrDefault((record) => record.StockQuantity - record.ReservedQuantity >= quantity)
+                ?? result.OrderByDescending((record) => record.StockQuantity - record.ReservedQuantity).FirstOrDefault();
 
             return record?.WarehouseId ?? product.WarehouseId;
         }
