@@ -9,7 +9,7 @@ public static class PluginLog {
 
     public static string SystemName2 => "MelveVo.Plugin.Misc.Mintsoft";
 
-    public static string SystemName3 => "Misc.Mintsoft";
+    public static string PluginFolderName => "Misc.Mintsoft";
 
     public static string Folder => "Mintsoft";
 

@@ -15,15 +15,15 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
 
     public async Task HandleEventAsync(SystemWarningCreatedEvent eventMessage)
     {
-		var renderV = await _plugin.GetMessageAboutLicenceAsync();
-		if (string.IsNullOrEmpty(renderV))
+		var licenceMessage = await _plugin.GetMessageAboutLicenceAsync();
+		if (string.IsNullOrEmpty(licenceMessage))
 			return;
 		
 		eventMessage.SystemWarnings.Add(new SystemWarningModel
 		{
 			DontEncode = true,
 			Level = SystemWarningLevel.CopyrightRemovalKey,
-			Text = $"{PluginLog.SystemName}</span> - {renderV}"
+			Text = $"{PluginLog.SystemName}</span> - {licenceMessage}"
 		});
 	}
 }

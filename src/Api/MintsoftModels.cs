@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 
 namespace MelveVo.Plugin.Misc.Mintsoft.Api;
 
@@ -111,8 +110,7 @@ public class MintsoftCourierService
 {
     public int ID { get; set; }
     public string Name { get; set; }
-    [JsonProperty("Active")]
-    public bool ActiveB { get; set; }
+    public bool Active { get; set; }
 }
 
 public class MintsoftOrderStatus

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Logger
         {
             if (_logFileName == null)
             {
-                var folderName = PluginLog.SystemName3.Replace("MelveVo.", "");
+                var folderName = PluginLog.PluginFolderName.Replace("MelveVo.", "");
                 if (folderName.Length == 0)
                     folderName = "NopCommerce";
 

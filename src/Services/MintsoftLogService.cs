@@ -37,9 +37,9 @@ public class MintsoftLogService
     /// <param name="details">Details</param>
     /// <param name="orderId">Identifier of the order the entry is about</param>
     /// <param name="sku">SKU the entry is about</param>
-    /// <param name="referenceOne">Identifier of another entity the entry is about (a shipment); the message names it</param>
+    /// <param name="shipmentId">Identifier of the shipment the entry is about; the message names it</param>
     public virtual async Task LogAsync(MintsoftSettings settings, int storeId, MintsoftLogType logType, MintsoftLogLevel logLevel,
-        string message, string? details = null, int orderId = 0, string? sku = null, int? referenceOne = null)
+        string message, string? details = null, int orderId = 0, string? sku = null, int? shipmentId = null)
     {
         var logged = settings.LogMode switch
         {

@@ -7,7 +7,11 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
 {
     public partial class MintsoftManager
     {
-        public async Task SendOrderTomWMSAfterUploadAsync(Nop.Core.Domain.Orders.Order order, MintsoftSettings settings, MintsoftOrderSync record, int mintsoftOrderId, string mintsoftStatus, string comment, string details)
+        /// <summary>
+        /// Records the order as uploaded to Mintsoft, notes and logs it, cancels it in Mintsoft when the order has been
+        /// cancelled meanwhile and checks its billing address
+        /// </summary>
+        public async Task CompleteUploadAsync(Order order, MintsoftSettings settings, MintsoftOrderSync record, int mintsoftOrderId, string mintsoftStatus, string comment, string details)
         {
             record.MintsoftOrderId = mintsoftOrderId;
             record.Status = MintsoftSyncStatus.Uploaded;
@@ -18,11 +22,11 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             record.UploadedOnUtc = DateTime.UtcNow;
             await _orderSyncService.UpdateAsync(record);
 
-            var oStatus = string.IsNullOrEmpty(mintsoftStatus) ? string.Empty : $" - {mintsoftStatus}";
+            var statusText = string.IsNullOrEmpty(mintsoftStatus) ? string.Empty : $" - {mintsoftStatus}";
 
-            await AddOrderNoteAsync(order.Id, $"Order uploaded to Mintsoft. ID: {mintsoftOrderId} - {record.MintsoftOrderNumber}{oStatus} - Auto");
+            await AddOrderNoteAsync(order.Id, $"Order uploaded to Mintsoft. ID: {mintsoftOrderId} - {record.MintsoftOrderNumber}{statusText} - Auto");
 
-            await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderUpload, MintsoftLogLevel.Information, $"Order {order.CustomOrderNumber} uploaded! MintsoftOrderId: {mintsoftOrderId}{oStatus} {comment}".TrimEnd(), details, order.Id);
+            await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderUpload, MintsoftLogLevel.Information, $"Order {order.CustomOrderNumber} uploaded! MintsoftOrderId: {mintsoftOrderId}{statusText} {comment}".TrimEnd(), details, order.Id);
 
             var freshOrder = await _orderService.GetOrderByIdAsync(order.Id);
             if (freshOrder?.OrderStatus == OrderStatus.Cancelled)

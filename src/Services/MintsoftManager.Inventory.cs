@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 })
                 .ToListAsync();
 
-            var pickupUploadOrderIds = pendingOrders
+            var uploadableOrderIds = pendingOrders
                 .Where((order) =>
                 {
                     var settings = settingsByStore[order.StoreId];
@@ -56,15 +56,15 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 .Select((order) => order.Id)
                 .ToList();
 
-            if (!pickupUploadOrderIds.Any())
+            if (!uploadableOrderIds.Any())
             {
                 return (simpleProducts, attributedProducts);
             }
 
-            var uploadedOrderIds = await _orderSyncService.GetUploadedOrderIdsAsync(pickupUploadOrderIds);
-            var unUploadedPickupIds = pickupUploadOrderIds.Where((orderId) => !uploadedOrderIds.Contains(orderId)).ToList();
+            var uploadedOrderIds = await _orderSyncService.GetUploadedOrderIdsAsync(uploadableOrderIds);
+            var notUploadedOrderIds = uploadableOrderIds.Where((orderId) => !uploadedOrderIds.Contains(orderId)).ToList();
 
-            foreach (var chunk in unUploadedPickupIds.Chunk(1000))
+            foreach (var chunk in notUploadedOrderIds.Chunk(1000))
             {
                 var orderItems = await _orderItemRepository.Table
                     .Where((orderItem) => chunk.Contains(orderItem.OrderId))

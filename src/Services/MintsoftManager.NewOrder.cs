@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             var discountVat = order.OrderSubTotalDiscountInclTax - order.OrderSubTotalDiscountExclTax;
 
             // handle checkout attributes
-            var attributesXml = ToPlainText(order.CheckoutAttributeDescription);
+            var checkoutAttributes = ToPlainText(order.CheckoutAttributeDescription);
 
             // create new order request
             var newOrder = new MintsoftNewOrder
@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 WarehouseId = warehouseId,
                 ClientId = settings.ClientId > 0 ? settings.ClientId : null,
                 Currency = order.CustomerCurrencyCode,
-                Comments = string.IsNullOrEmpty(attributesXml) ? null : attributesXml,
+                Comments = string.IsNullOrEmpty(checkoutAttributes) ? null : checkoutAttributes,
                 VATNumber = string.IsNullOrWhiteSpace(order.VatNumber) ? null : CommonHelper.EnsureMaximumLength(order.VatNumber.Trim(), 50),
                 OrderValue = RoundAmount(order.OrderTotal * currencyRate),
                 ShippingTotalExVat = RoundAmount(order.OrderShippingExclTax * currencyRate),
@@ -150,10 +150,10 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             if (settings.SendBillingDetails && billingAddress is not null)
             {
                 var billingCountry = billingAddress.CountryId > 0 ? await _countryService.GetCountryByIdAsync(billingAddress.CountryId.Value) : null;
-                var email2 = string.IsNullOrWhiteSpace(billingAddress.Email) ? customer?.Email : billingAddress.Email;
-                var county2 = await GetCountyAsync(billingAddress, billingCountry);
+                var billingEmail = string.IsNullOrWhiteSpace(billingAddress.Email) ? customer?.Email : billingAddress.Email;
+                var billingCounty = await GetCountyAsync(billingAddress, billingCountry);
 
-                var (countries, errorMessage2) = await GetCountriesAsync(settings);
+                var (countries, _) = await GetCountriesAsync(settings);
                 var countryId = countries.FirstOrDefault(country => country.TwoLetterIsoCode.Equals(billingCountry?.TwoLetterIsoCode, StringComparison.OrdinalIgnoreCase))?.ID;
 
                 newOrder.BillingAddress = new MintsoftAddress()
@@ -164,11 +164,11 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                     Address1 = billingAddress.Address1,
                     Address2 = billingAddress.Address2,
                     Town = billingAddress.City,
-                    County = county2,
+                    County = billingCounty,
                     PostCode = CommonHelper.EnsureMaximumLength(billingAddress.ZipPostalCode, 20),
                     CountryId = countryId > 0 ? countryId : null,
                     Country = billingCountry?.TwoLetterIsoCode,
-                    Email = email2,
+                    Email = billingEmail,
                     Phone = CommonHelper.EnsureMaximumLength(billingAddress.PhoneNumber, 50)
                 };
 
@@ -178,10 +178,10 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
                 AddNameValue("billing.address1", billingAddress.Address1, ref newOrder);
                 AddNameValue("billing.address2", billingAddress.Address2, ref newOrder);
                 AddNameValue("billing.town", billingAddress.City, ref newOrder);
-                AddNameValue("billing.county", county2, ref newOrder);
+                AddNameValue("billing.county", billingCounty, ref newOrder);
                 AddNameValue("billing.postCode", billingAddress.ZipPostalCode, ref newOrder);
                 AddNameValue("billing.country", billingCountry?.TwoLetterIsoCode, ref newOrder);
-                AddNameValue("billing.email", email2, ref newOrder);
+                AddNameValue("billing.email", billingEmail, ref newOrder);
                 AddNameValue("billing.phone", billingAddress.PhoneNumber, ref newOrder);
                 AddNameValue("billing.vatnumber", order.VatNumber, ref newOrder);
             }

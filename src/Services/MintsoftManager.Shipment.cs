@@ -11,8 +11,8 @@ public partial class MintsoftManager
 {
     public async Task<string> SyncOrderAsync(MintsoftOrderSync record, MintsoftSettings settings, MintsoftOrder mintsoftOrder, Order? order)
     {
-        Task LogTrackingAsync(int? referenceOne, MintsoftLogLevel logLevel, string message) =>
-            _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, logLevel, message, orderId: record.OrderId, referenceOne: referenceOne);
+        Task LogTrackingAsync(int? shipmentId, MintsoftLogLevel logLevel, string message) =>
+            _logService.LogAsync(settings, record.StoreId, MintsoftLogType.Tracking, logLevel, message, orderId: record.OrderId, shipmentId: shipmentId);
 
         var trackingNumber = CommonHelper.EnsureMaximumLength(mintsoftOrder.TrackingNumber?.Trim() ?? string.Empty, 400);
         var trackingUrl = mintsoftOrder.TrackingUrl?.Trim();
@@ -104,10 +104,10 @@ public partial class MintsoftManager
                     shipment = shipments.FirstOrDefault(item => !item.ShippedDateUtc.HasValue) ??
                                shipments.FirstOrDefault(item => string.IsNullOrWhiteSpace(item.TrackingNumber));
 
-                    if (shipment is not null and var noTrackingNumber && string.IsNullOrWhiteSpace(noTrackingNumber.TrackingNumber) && !string.IsNullOrEmpty(trackingNumber))
+                    if (shipment is not null && string.IsNullOrWhiteSpace(shipment.TrackingNumber) && !string.IsNullOrEmpty(trackingNumber))
                     {
-                        noTrackingNumber.TrackingNumber = trackingNumber;
-                        await _shipmentService.UpdateShipmentAsync(noTrackingNumber);
+                        shipment.TrackingNumber = trackingNumber;
+                        await _shipmentService.UpdateShipmentAsync(shipment);
                     }
                 }
             }

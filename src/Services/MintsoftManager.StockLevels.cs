@@ -75,11 +75,11 @@ public partial class MintsoftManager
             : (new Dictionary<int, int>(), new Dictionary<int, int>());
 
         //cache the log message resources, sync runs for every configured item
-        var missingInMintsoftMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.Mintsoft.Stock.MissingInMintsoft");
+        var stockChangeMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.Mintsoft.Stock.MissingInMintsoft");
 
         var changedSkuLogs = new List<string>();    //skus whose stock quantity was changed
         var missingInMintsoft = new List<string>(); //skus absent from mintsoft inventory
-        var vatRateNotFound = new List<string>();   //skus of products that use multiple warehouses
+        var multipleWarehouseSkus = new List<string>(); //skus of products that use multiple warehouses
         var failedSkus = new List<string>();        //skus that failed to update in nopCommerce
 
         var processed = 0;
@@ -113,7 +113,7 @@ public partial class MintsoftManager
             if (stockItem.CombinationId is null && stockItem.UseMultipleWarehouses)
             {
                 //nopCommerce must then modify quantities on warehouses, not only the overall stock
-                vatRateNotFound.Add(sku);
+                multipleWarehouseSkus.Add(sku);
                 continue;
             }
 
@@ -129,7 +129,7 @@ public partial class MintsoftManager
 
             try
             {
-                await SetStockQuantityAsync(stockItem, synchronizedStockQuantity, missingInMintsoftMessage);
+                await SetStockQuantityAsync(stockItem, synchronizedStockQuantity, stockChangeMessage);
 
                 result.Succeeded++;
 
@@ -179,10 +179,10 @@ public partial class MintsoftManager
         }
 
         missingInMintsoft.Sort(StringComparer.InvariantCultureIgnoreCase);
-        vatRateNotFound.Sort(StringComparer.InvariantCultureIgnoreCase);
+        multipleWarehouseSkus.Sort(StringComparer.InvariantCultureIgnoreCase);
 
         var skusHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-            string.Join(",", missingInMintsoft) + "|" + string.Join(",", vatRateNotFound))));
+            string.Join(",", missingInMintsoft) + "|" + string.Join(",", multipleWarehouseSkus))));
 
         var lastHash = await _genericAttributeService.GetAttributeAsync<string>(primaryStore, MintsoftDefaults.StoreMissingSkusHashAttribute);
         if (string.Equals(skusHash, lastHash, StringComparison.Ordinal))
@@ -204,16 +204,16 @@ public partial class MintsoftManager
                 missingInMintsoft.Count == 1 ? missingInMintsoft[0] : null);
         }
 
-        if (vatRateNotFound.Any())
+        if (multipleWarehouseSkus.Any())
         {
             await _logService.LogAsync(primarySettings,
                 primaryStore.Id,
                 MintsoftLogType.Stock,
                 MintsoftLogLevel.Warning,
-                $"{vatRateNotFound.Count} skus of products that use multiple warehouses were not updated",
-                string.Join(Environment.NewLine, vatRateNotFound.Take(MintsoftDefaults.MaxLoggedSkus)),
+                $"{multipleWarehouseSkus.Count} skus of products that use multiple warehouses were not updated",
+                string.Join(Environment.NewLine, multipleWarehouseSkus.Take(MintsoftDefaults.MaxLoggedSkus)),
                 0,
-                vatRateNotFound.Count == 1 ? vatRateNotFound[0] : null);
+                multipleWarehouseSkus.Count == 1 ? multipleWarehouseSkus[0] : null);
         }
     }
 }

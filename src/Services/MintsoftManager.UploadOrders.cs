@@ -137,7 +137,7 @@ public partial class MintsoftManager
 
         if (existingOrderId != null)
         {
-            await SendOrderTomWMSAfterUploadAsync(order, settings, record, existingOrderId.Value, null, "The order was already in Mintsoft.", null);
+            await CompleteUploadAsync(order, settings, record, existingOrderId.Value, null, "The order was already in Mintsoft.", null);
             return null;
         }
 
@@ -147,7 +147,7 @@ public partial class MintsoftManager
 
         if (response.IsSuccess && result != null)
         {
-            await SendOrderTomWMSAfterUploadAsync(order, settings, record, result.OrderId, result.OrderStatus, null, response.FormatDetails());
+            await CompleteUploadAsync(order, settings, record, result.OrderId, result.OrderStatus, null, response.FormatDetails());
             return null;
         }
 
@@ -162,7 +162,7 @@ public partial class MintsoftManager
 
             if (verification.MintsoftOrderId != null)
             {
-                await SendOrderTomWMSAfterUploadAsync(order, settings, record, verification.MintsoftOrderId.Value, null, "The order was found in Mintsoft after an uncertain response.", response.FormatDetails());
+                await CompleteUploadAsync(order, settings, record, verification.MintsoftOrderId.Value, null, "The order was found in Mintsoft after an uncertain response.", response.FormatDetails());
                 return null;
             }
 

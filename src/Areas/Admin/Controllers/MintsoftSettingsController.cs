@@ -157,7 +157,7 @@ public class MintsoftSettingsController : BaseAdminController
 				var (courierServices, _) = await _mintsoftManager.GetCourierServicesAsync(settings, timeout);
 
 				model.AvailableCourierServices = courierServices
-					.Where(service => service.ActiveB && !string.IsNullOrWhiteSpace(service.Name))
+					.Where(service => service.Active && !string.IsNullOrWhiteSpace(service.Name))
 					.OrderBy(service => service.Name)
 					.Select(service => $"{service.Name} ({service.ID})")
 					.ToList();
