@@ -28,7 +28,7 @@ public class MintsoftDefaults
 
     public static string ApiKeyHeader => "ms-apikey";
 
-    public static string UserAgent => "Mozilla/5.0 (" + "compatible" + "; " + SystemName + " plugin for " + 100;
+    public static string UserAgent => "Mozilla/5.0 (compatible; " + SystemName + " plugin for " + PluginLog.ReleaseVersion;
 
     public static int RequestTimeoutSeconds => 90;
 

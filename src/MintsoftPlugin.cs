@@ -150,7 +150,7 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
             LogRetentionDays = 30,
             showDebugInfo = false,
             SerialNumber = string.Empty,
-            Version = 100
+            Version = PluginLog.ReleaseVersion
         });
 
         if (!_widgetSettings.ActiveWidgetSystemNames.Contains(MintsoftDefaults.SystemName))
@@ -201,9 +201,9 @@ public class MintsoftPlugin : BasePlugin, IMiscPlugin, IPlugin, IWidgetPlugin
     {
         var settings = await _settingService.LoadSettingAsync<MintsoftSettings>();
 
-        if (settings.Version < 100)
+        if (settings.Version < PluginLog.ReleaseVersion)
         {
-            settings.Version = 100;
+            settings.Version = PluginLog.ReleaseVersion;
             await _settingService.SaveSettingAsync(settings, x => x.Version);
             await _settingService.ClearCacheAsync();
         }

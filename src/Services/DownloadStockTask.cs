@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             _mintsoftManager = mintsoftManager;
         }
 
-        public async System.Threading.Tasks.Task ExecuteAsync()
+        public async Task ExecuteAsync()
         {
             var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(MintsoftDefaults.SystemName);
             if (pluginDescriptor?.Installed != true)

@@ -63,7 +63,7 @@ public partial class MintsoftManager
                 return (record, null);
             }
 
-            var despatchError = (await ApplyMintsoftOrderAsync(record, orderResponse.Data, settings, statuses)).Item2;
+            var despatchError = (await ApplyMintsoftOrderAsync(record, orderResponse.Data, settings, statuses)).Error;
 
             return (record, despatchError);
         }

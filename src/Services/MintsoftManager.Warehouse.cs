@@ -17,13 +17,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
 
             var activeWarehouses = warehouses.Where(warehouse => warehouse.Active).ToList();
 
-            int? id;
-            if (activeWarehouses.Count != 1)
-                id = null;
-            else
-                id = activeWarehouses[0].ID;
-
-            return (id, null);
+            return (activeWarehouses.Count == 1 ? activeWarehouses[0].ID : null, null);
         }
     }
 }

@@ -202,12 +202,12 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
         /// <summary>
         /// Returns cached reference data, loading it once and refreshing on a timer.
         /// </summary>
-        protected async Task<(IList<T> Items, string Error)> GetReferenceDataAsync<T>(MintsoftSettings settings, string kind, Func<Task<MintsoftResponse<System.Collections.Generic.List<T>>>> load, bool cacheEmptyOnError = false)
+        protected async Task<(IList<T> Items, string Error)> GetReferenceDataAsync<T>(MintsoftSettings settings, string kind, Func<Task<MintsoftResponse<List<T>>>> load, bool cacheEmptyOnError = false)
         {
             var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(MintsoftDefaults.ReferenceDataCacheKey, kind, MintsoftHttpClient.GetAccountKey(settings));
             cacheKey.CacheTime = MintsoftDefaults.ReferenceDataCacheTime;
 
-            var cached = await _staticCacheManager.GetAsync<System.Collections.Generic.List<T>>(cacheKey, default(System.Collections.Generic.List<T>));
+            var cached = await _staticCacheManager.GetAsync<List<T>>(cacheKey, default(List<T>));
             if (cached != null)
                 return (cached, null);
 
@@ -215,11 +215,11 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             if (!response.IsSuccess)
             {
                 if (cacheEmptyOnError)
-                    await _staticCacheManager.SetAsync(cacheKey, new System.Collections.Generic.List<T>());
-                return (new System.Collections.Generic.List<T>(), response.Error);
+                    await _staticCacheManager.SetAsync(cacheKey, new List<T>());
+                return (new List<T>(), response.Error);
             }
 
-            var items = response.Data ?? new System.Collections.Generic.List<T>();
+            var items = response.Data ?? new List<T>();
             await _staticCacheManager.SetAsync(cacheKey, items);
 
             return (items, null);
@@ -335,14 +335,14 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Services
             try
             {
                 return token is JArray array
-                    ? array.ToObject<System.Collections.Generic.List<MintsoftNewOrderResult>>() ?? new System.Collections.Generic.List<MintsoftNewOrderResult>()
+                    ? array.ToObject<List<MintsoftNewOrderResult>>() ?? new List<MintsoftNewOrderResult>()
                     : token is JObject single
-                        ? new System.Collections.Generic.List<MintsoftNewOrderResult> { single.ToObject<MintsoftNewOrderResult>() }
-                        : new System.Collections.Generic.List<MintsoftNewOrderResult>();
+                        ? new List<MintsoftNewOrderResult> { single.ToObject<MintsoftNewOrderResult>() }
+                        : new List<MintsoftNewOrderResult>();
             }
             catch
             {
-                return new System.Collections.Generic.List<MintsoftNewOrderResult>();
+                return new List<MintsoftNewOrderResult>();
             }
         }
         #endregion

@@ -69,7 +69,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
                 .ToList();
         }
 
-        protected async System.Threading.Tasks.Task PrepareSearchModelAsync(OrderSyncSearchModel searchModel)
+        protected async Task PrepareSearchModelAsync(OrderSyncSearchModel searchModel)
         {
             var allText = await _localizationService.GetResourceAsync("Admin.Common.All");
             searchModel.SetGridPageSize();
@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
         #region Methods
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-        public async System.Threading.Tasks.Task<IActionResult> List()
+        public async Task<IActionResult> List()
         {
             var model = new OrderSyncSearchModel();
             await PrepareSearchModelAsync(model);
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
 
         [HttpPost]
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-        public async System.Threading.Tasks.Task<IActionResult> SyncList(OrderSyncSearchModel searchModel)
+        public async Task<IActionResult> SyncList(OrderSyncSearchModel searchModel)
         {
             var records = await _orderSyncService.SearchAsync(searchModel.StoreId > 0 ? searchModel.StoreId : null,
                 searchModel.StatusId > 0 ? searchModel.StatusId : null,
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
 
         [HttpPost]
         [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
-        public async System.Threading.Tasks.Task<IActionResult> UploadOrder(int orderId)
+        public async Task<IActionResult> UploadOrder(int orderId)
         {
             var (record, error) = await _mintsoftManager.UploadOrderAsync(orderId);
 
@@ -160,7 +160,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
 
         [HttpPost]
         [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
-        public async System.Threading.Tasks.Task<IActionResult> RefreshOrder(int orderId)
+        public async Task<IActionResult> RefreshOrder(int orderId)
         {
             var (record, error) = await _mintsoftManager.RefreshOrderAsync(orderId);
 
@@ -177,7 +177,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
 
         [HttpPost]
         [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
-        public async System.Threading.Tasks.Task<IActionResult> CancelOrder(int orderId)
+        public async Task<IActionResult> CancelOrder(int orderId)
         {
             var order = await _orderService.GetOrderByIdAsync(orderId);
             if (order == null || order.Deleted)
@@ -196,7 +196,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
 
         [HttpPost]
         [CheckPermission(StandardPermission.Orders.ORDERS_CREATE_EDIT_DELETE)]
-        public async System.Threading.Tasks.Task<IActionResult> QueueSelected(string selectedIds)
+        public async Task<IActionResult> QueueSelected(string selectedIds)
         {
             var ids = ParseIds(selectedIds);
             if (!ids.Any())
@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Misc.Mintsoft.Areas.Admin.Controllers
         /// </summary>
         [HttpPost]
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-        public async System.Threading.Tasks.Task<IActionResult> RetrySelected(ICollection<int> selectedIds)
+        public async Task<IActionResult> RetrySelected(ICollection<int> selectedIds)
         {
             if (selectedIds == null || !selectedIds.Any())
                 return Json(new { Message = await _localizationService.GetResourceAsync("MelveVo.Mintsoft.Retry.NoSelection") });
