@@ -42,10 +42,10 @@ public partial class MintsoftManager
 
         if (!record.MintsoftOrderId.HasValue && !string.IsNullOrEmpty(record.MintsoftOrderNumber))
         {
-            var (existingOrderId, duplicateOrderNumber) = await FindMintsoftOrderIdAsync(settings, record.MintsoftOrderNumber, order);
-            if (!string.IsNullOrEmpty(duplicateOrderNumber))
+            var (existingOrderId, searchError) = await FindMintsoftOrderIdAsync(settings, record.MintsoftOrderNumber, order);
+            if (!string.IsNullOrEmpty(searchError))
             {
-                var duplicateSearchError = "Order " + order.CustomOrderNumber + " could not be cancelled because several Mintsoft orders were found: " + duplicateOrderNumber;
+                var duplicateSearchError = "Order " + order.CustomOrderNumber + " could not be cancelled because several Mintsoft orders were found: " + searchError;
                 await _logService.LogAsync(settings, order.StoreId, MintsoftLogType.OrderCancel, MintsoftLogLevel.Error,
                     duplicateSearchError, orderId: order.Id);
                 await AddOrderNoteAsync(order.Id, duplicateSearchError);

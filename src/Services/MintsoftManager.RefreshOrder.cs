@@ -5,14 +5,14 @@ using MelveVo.Plugin.Misc.Mintsoft.Domain;
 namespace MelveVo.Plugin.Misc.Mintsoft.Services;
 
 /// <summary>
-/// Core orchestrator for Mintsoft order import/export. Holds the cron lock.
+/// Core orchestrator for Mintsoft order import/export. Holds the run locks.
 /// </summary>
 public partial class MintsoftManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim _lockCron = new SemaphoreSlim(1, 1);
-    private static readonly SemaphoreSlim _lockManual = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim _lockUpload = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim _lockTracking = new SemaphoreSlim(1, 1);
     private static readonly SemaphoreSlim _lockStock = new SemaphoreSlim(1, 1);
     private static readonly ConcurrentDictionary<string, bool> _loggedWarnings = new ConcurrentDictionary<string, bool>();
 
@@ -41,8 +41,8 @@ public partial class MintsoftManager
         if (!string.IsNullOrEmpty(licenseError))
             return (record, licenseError);
 
-        //one manual refresh at a time
-        if (!await _lockManual.WaitAsync(MintsoftDefaults.ManualRunWait))
+        //one refresh or tracking download at a time
+        if (!await _lockTracking.WaitAsync(MintsoftDefaults.ManualRunWait))
             return (record, await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.Mintsoft.Logs.OrderFetchFailed"));
 
         try
@@ -69,7 +69,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            _lockManual.Release();
+            _lockTracking.Release();
         }
     }
 

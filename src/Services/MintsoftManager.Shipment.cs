@@ -125,14 +125,14 @@ public partial class MintsoftManager
             if (!shipment.ShippedDateUtc.HasValue)
                await _orderProcessingService.ShipAsync(shipment, settings.NotifyCustomerAboutShipment);
 
-            var customerNoteText = string.IsNullOrEmpty(trackingNumber) ? "No tracking number" : $"tracking {trackingNumber}";
+            var trackingText = string.IsNullOrEmpty(trackingNumber) ? "No tracking number" : $"tracking {trackingNumber}";
 
             var courierServiceText = string.IsNullOrEmpty(courierService) ? string.Empty : $", courier {courierService}";
 
-            await AddOrderNoteAsync(order.Id, $"Shipment #{shipment.Id} ({customerNoteText}{courierServiceText}) created by Mintsoft extension");
+            await AddOrderNoteAsync(order.Id, $"Shipment #{shipment.Id} ({trackingText}{courierServiceText}) created by Mintsoft extension");
 
             await LogTrackingAsync(shipment.Id, MintsoftLogLevel.Information,
-                $"Shipping for the order #{order.CustomOrderNumber} was created, shipment #{shipment.Id} {customerNoteText}{courierServiceText}" + (settings.NotifyCustomerAboutShipment ? ", the customer was notified" : string.Empty));
+                $"Shipping for the order #{order.CustomOrderNumber} was created, shipment #{shipment.Id} {trackingText}{courierServiceText}" + (settings.NotifyCustomerAboutShipment ? ", the customer was notified" : string.Empty));
 
             return null;
         }

@@ -239,7 +239,7 @@ public partial class MintsoftManager
     public virtual async Task<MintsoftRunResult> DownloadTrackingAsync(int? storeId = null, bool waitForRun = false)
     {
         var result = new MintsoftRunResult();
-        if (!await _lockManual.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _lockTracking.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -269,7 +269,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            _lockManual.Release();
+            _lockTracking.Release();
         }
         return result;
     }

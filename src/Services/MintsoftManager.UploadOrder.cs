@@ -33,7 +33,7 @@ public partial class MintsoftManager
         if (!string.IsNullOrEmpty(licenseMessage))
             return (null, licenseMessage);
 
-        if (!await _lockCron.WaitAsync(MintsoftDefaults.ManualRunWait))
+        if (!await _lockUpload.WaitAsync(MintsoftDefaults.ManualRunWait))
             return (null, "Mintsoft upload is busy, please try again.");
 
         try
@@ -53,7 +53,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            _lockCron.Release();
+            _lockUpload.Release();
         }
     }
 }

@@ -187,7 +187,7 @@ public partial class MintsoftManager
 
         //A manual run waits a few seconds for an automatic run to finish rather than reporting
         //'busy' immediately, which a fast automatic run would otherwise cause
-        if (!await _lockCron.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _lockUpload.WaitAsync(waitForRun ? MintsoftDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -254,7 +254,7 @@ public partial class MintsoftManager
         }
         finally
         {
-            _lockCron.Release();
+            _lockUpload.Release();
         }
 
         return result;
